@@ -1,0 +1,10 @@
+namespace HardwareLib.Enums;
+
+/// <summary>
+/// Values are explicit; ILabManager.GetDevicesAsync takes one per call.
+/// </summary>
+public enum ConnectionType
+{
+    Bluetooth = 0,
+    Usb = 1
+}

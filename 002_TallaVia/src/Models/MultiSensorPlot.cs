@@ -1,0 +1,242 @@
+using System.Collections.Generic;
+using System;
+using System.Drawing;
+using System.Linq;
+using Avalonia.Input;
+using Avalonia.Threading;
+using DynamicData;
+using ReactiveUI;
+using ScottPlot.Plottable;
+using Tooltip = ScottPlot.Plottable.Tooltip;
+using TallaVia.Helpers;
+
+namespace TallaVia.Models;
+
+/// <summary>
+/// Draws several sensors' line charts on one shared plot and redraws at FramesPerSecond. It never
+/// starts the sensors; each SensorPlot's own timers keep collecting samples.
+/// </summary>
+public class MultiSensorPlot : ReactiveObject
+{
+    private const int FramesPerSecond = 30;
+    
+    private readonly Tooltip? _tracker;
+    private readonly PlotFollowingManager _plotFollowingManager;
+    
+    private bool _isPaused;
+    private bool _isSelected;
+
+    private DateTime _startTime;
+
+    private readonly DispatcherTimer _updateTimer = new()
+    {
+        Interval = TimeSpan.FromSeconds(1.0/FramesPerSecond)
+    };
+    
+    public readonly ScottPlot.Avalonia.AvaPlot Plot;
+    
+    
+    
+    public bool IsPaused
+    {
+        get => _isPaused;
+        set => this.RaiseAndSetIfChanged(ref _isPaused, value);
+    }
+    
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set => this.RaiseAndSetIfChanged(ref _isSelected, value);
+    }
+    
+    public double MaxLimit { get; set; }
+    public double MinLimit { get; set; }
+    
+    public bool IsFixed { get; set; }
+
+    public IEnumerable<SensorPlot> SensorPlots { get; }
+    
+    public MultiSensorPlot(ICollection<SensorPlot> sensorPlotPlots)
+    {
+        _startTime = DateTime.Now;
+        
+        SensorPlots = sensorPlotPlots;
+
+        
+        Plot = new ScottPlot.Avalonia.AvaPlot();
+        
+        Plot.RightClicked -= Plot.DefaultRightClickEvent;
+        
+        foreach (var sensorPlot in sensorPlotPlots)
+        {
+            // The ScatterPlot object itself is added, so this plot and the sensor's own plot draw
+            // the same chart and see the same data.
+            sensorPlot.AddLineChartToPlot(Plot.Plot);
+        }
+        
+        _tracker = Plot.Plot.AddTooltip(".", 10, 10);
+        _tracker.IsVisible = false;
+        
+        Plot.Plot.XAxis.Label($"Время [{Settings.TimeFormatString}]");
+
+
+        Plot.Plot.XAxis.TickLabelFormat(TimeConverter.SecondsToString);
+        
+        Plot.PointerReleased += OnMouseClick;
+
+        Plot.PointerLeave += (_, _) =>
+        {
+            if (_tracker != null)
+                _tracker.IsVisible = false;
+        };
+
+        Plot.PointerEnter += (_, _) =>
+        {
+            if (_tracker != null)
+                _tracker.IsVisible = true;
+        };
+        
+        // Set default limits
+        Plot.Plot.SetAxisLimits(-Settings.ExperimentTime / 2 ,Settings.ExperimentTime / 2);
+        // Min and Max throw on an empty collection, so at least one sensor plot is required. For
+        // example, ranges −2..2 and 0..500 give Y limits −2..500.
+        MinLimit = sensorPlotPlots.Min(s => s.Sensor.SelectedRange.Min);
+        MaxLimit = sensorPlotPlots.Max(s => s.Sensor.SelectedRange.Max);
+        ResetZoom();
+
+        _plotFollowingManager = new PlotFollowingManager(Plot, FramesPerSecond);
+        
+        
+        // Прописаный метод отрисовки графика
+        // Запускается с помощью таймера Avalonia
+        _updateTimer.Tick += (_, _) =>
+        {
+            Update();
+        };
+    }
+
+    public void Update()
+    {
+        if (IsPaused)
+            return;
+        
+        foreach (var sensorPlot in SensorPlots)
+        {
+            // Pushes each sensor's collected samples into the shared charts before rendering.
+            sensorPlot.UpdateLineChart();
+        }
+        
+        Plot.Render();
+    }
+
+    public void Start()
+    {
+        _updateTimer.Start();
+        
+        _plotFollowingManager.Start();
+    }
+
+    public void Stop()
+    {
+        // Останавливаем таймер отрисовки
+        _updateTimer.Stop();
+        
+        _plotFollowingManager.Stop();
+    }
+
+    public void Pause()
+    {
+        IsPaused = true;
+        _plotFollowingManager.Pause();
+        
+        if (_tracker != null)
+            _tracker.IsVisible = false;
+        
+        _plotFollowingManager.UpdateAxisLimits();
+        Update();
+    }
+    
+    public void Play()
+    {
+        IsPaused = false;
+        _plotFollowingManager.Play();
+    }
+    
+    
+    /// <summary>
+    /// Picks the sensor whose point at the cursor time lies closest to the cursor in plot units. On
+    /// equal distances the later sensor wins.
+    /// </summary>
+    private void OnMouseClick(object? sender, PointerEventArgs e)
+    {
+        var (x, y) = Plot.GetMouseCoordinates();
+
+        var currentPoint = new Point(x, y);
+        
+        SensorPlot? nearestSensor = null;
+        var shortestDistance = double.PositiveInfinity;
+        
+        foreach (var sensorPlot in SensorPlots)
+        {
+            var sensorPoint = sensorPlot.GetPointNearestX(x);
+            var distance = Point.Distance(currentPoint, sensorPoint);
+            
+            if (distance > shortestDistance)
+                continue;
+            
+            nearestSensor = sensorPlot;
+            shortestDistance = distance;
+
+            // An exact hit cannot be beaten, so the search stops.
+            if (shortestDistance == 0)
+                break;
+        }
+
+        if (nearestSensor == null)
+            return;
+
+        var (pointX, pointY) = nearestSensor.GetPointNearestX(x);
+        
+        _tracker.X = x;
+        _tracker.Y = y;
+        _tracker.Label = 
+            $"{nearestSensor.Sensor.Name}" +
+            $"\r\n{pointY} {nearestSensor.Sensor.Unit}" +
+            "\r\nt: " + TimeConverter.SecondsToString(pointX);
+
+        // While paused the timer skips rendering, so the new label is drawn here.
+        if (IsPaused)
+            Plot.Render();
+    }
+    
+    public void ResetZoom()
+    {
+        // Uses wall-clock time since construction. With ExperimentTime 60 and 100 s elapsed, X
+        // runs from 70 to 103.
+        var timeNow = (DateTime.Now - _startTime).TotalSeconds;
+        
+        Plot.Plot.SetAxisLimits(
+            timeNow - Settings.ExperimentTime / 2,
+            timeNow + 3,
+            MinLimit,
+            MaxLimit
+        );
+    }
+
+    public void ApplyYAxisLimits()
+    {
+        // Bounds panning and zooming on Y only, and leaves the current view alone.
+        Plot.Plot.SetOuterViewLimits(
+            double.NegativeInfinity,
+            double.PositiveInfinity,
+            MinLimit,
+            MaxLimit
+        );
+    }
+
+    public void ApplyYAxisFixed()
+    {
+        // Setting IsFixed has no effect until this is called.
+        Plot.Configuration.LockVerticalAxis = IsFixed;
+    }
+}

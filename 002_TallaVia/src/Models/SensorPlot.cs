@@ -1,0 +1,342 @@
+using System.Collections.Generic;
+using System;
+using System.Drawing;
+using System.Linq;
+using Avalonia.Input;
+using Avalonia.Threading;
+using ReactiveUI;
+using ScottPlot;
+using ScottPlot.Plottable;
+using TallaVia.Helpers;
+using TallaVia.Helpers.Extensions;
+using TallaVia.Models.Sensors.Base;
+using Tooltip = ScottPlot.Plottable.Tooltip;
+
+
+namespace TallaVia.Models;
+
+/// <summary>
+/// Holds one sensor's samples and its own plot. One timer redraws at FramesPerSecond; another
+/// samples Sensor.LastValue every Sensor.PlotInterval milliseconds.
+/// </summary>
+public class SensorPlot : ReactiveObject
+{
+	private const int FramesPerSecond = 30;
+	private const int InitialCapacity = 64;
+
+	private readonly DateTime _startTime;
+
+	/// <summary>
+	/// _time and _values are parallel lists of equal length. _time holds seconds since construction
+	/// in ascending order, which BinarySearch relies on.
+	/// </summary>
+	private readonly List<double> _time;
+	private readonly List<double> _values;
+
+	private readonly ScatterPlot _lineChart;
+	private readonly Tooltip _tracker;
+
+	private readonly PlotFollowingManager _plotFollowingManager;
+
+	private readonly DispatcherTimer _updateTimer = new()
+	{
+		Interval = TimeSpan.FromSeconds(1.0 / FramesPerSecond)
+	};
+
+	private readonly DispatcherTimer _updateValueTimer;
+
+	private double _maxLimit;
+	private double _minLimit;
+
+	private bool _isFixed;
+	private bool _isPaused;
+	private bool _isSelected;
+
+
+	public readonly ScottPlot.Avalonia.AvaPlot Plot;
+
+	public double MaxLimit
+	{
+		get => _maxLimit;
+		set => this.RaiseAndSetIfChanged(ref _maxLimit, value);
+	}
+
+	public double MinLimit
+	{
+		get => _minLimit;
+		set => this.RaiseAndSetIfChanged(ref _minLimit, value);
+	}
+
+	public bool IsFixed
+	{
+		get => _isFixed;
+		set
+		{
+			this.RaiseAndSetIfChanged(ref _isFixed, value);
+			Plot.Configuration.LockVerticalAxis = value;
+		}
+	}
+
+	public bool IsPaused
+	{
+		get => _isPaused;
+		set => this.RaiseAndSetIfChanged(ref _isPaused, value);
+	}
+
+	public bool IsSelected
+	{
+		get => _isSelected;
+		set => this.RaiseAndSetIfChanged(ref _isSelected, value);
+	}
+
+	public Sensor Sensor { get; }
+
+	public SensorPlot(Sensor sensor)
+	{
+		_time = new List<double>(InitialCapacity);
+		_values = new List<double>(InitialCapacity);
+
+		Sensor = sensor;
+		_startTime = DateTime.Now;
+
+		Plot = new ScottPlot.Avalonia.AvaPlot();
+
+		Plot.RightClicked -= Plot.DefaultRightClickEvent;
+
+		// Добавляем точки в массив
+		_time.Add(0);
+		// The seed point keeps both lists non-empty, so LastValue never throws.
+		_values.Add(sensor.LastValue);
+
+		// Create the line chart
+		_lineChart = Plot.Plot.AddScatter(_time.ToArray(), _values.ToArray());
+		_lineChart.MarkerSize = (float)Sensor.MarkerSize;
+		_lineChart.MarkerColor = Sensor.MarkerColor.ToColor();
+		_lineChart.LineWidth = Sensor.LineSize;
+		_lineChart.LineColor = Sensor.LineColor.ToColor();
+
+		switch (Settings.ChartFormat)
+		{
+			case ChartFormat.Line:
+				_lineChart.MarkerColor = Color.Transparent;
+				break;
+			case ChartFormat.Dots:
+				_lineChart.LineColor = Color.Transparent;
+				break;
+		}
+
+		_tracker = Plot.Plot.AddTooltip(".", 10, 10);
+		_tracker.IsVisible = false;
+
+		Plot.Plot.XAxis.Label($"Время [ {Settings.TimeFormatString} ]");
+
+		Plot.Plot.XAxis.TickLabelFormat(TimeConverter.SecondsToString);
+
+		Plot.Plot.YAxis.Label(sensor.Name + " [" + sensor.Unit + "]");
+
+		Plot.PointerMoved += OnMouseMove;
+
+		Plot.PointerLeave += (_, _) => { _tracker.IsVisible = false; };
+
+		Plot.PointerEnter += (_, _) => { _tracker.IsVisible = true; };
+
+
+		// Set default limits
+		Plot.Plot.SetAxisLimits(-Settings.ExperimentTime / 2, Settings.ExperimentTime / 2);
+		Plot.Configuration.ScrollWheelZoom = false;
+
+		MinLimit = sensor.SelectedRange.Min;
+		MaxLimit = sensor.SelectedRange.Max;
+		ResetZoom();
+		ApplyYAxisLimits();
+
+		// Прописаный метод отрисовки графика
+		// Запускается с помощью таймера Avalonia
+		_updateTimer.Tick += (_, _) => { Update(); };
+
+		_plotFollowingManager = new PlotFollowingManager(Plot, FramesPerSecond);
+
+		// Запускаем в цикле добавление новых точек
+		// Период взаимодействия с графиком - Sensor.Plotinterval 
+		_updateValueTimer = new DispatcherTimer(DispatcherPriority.Render)
+		{
+			Interval = TimeSpan.FromMilliseconds(sensor.PlotInterval)
+		};
+		_updateValueTimer.Tick += (_, _) => { AddValue(sensor.LastValue); };
+	}
+
+	public void Update()
+	{
+		if (IsPaused)
+			return;
+
+		Plot.Render(false);
+	}
+
+	public void Start()
+	{
+		// Запускаем таймер отрисовки
+		_updateTimer.Start();
+
+		// Запускаем таймер отображения данных
+		_updateValueTimer.Start();
+
+		// Запускаем таймер считывания данных с датчика
+		Sensor.Start();
+
+		_plotFollowingManager.Start();
+	}
+
+	public void Stop()
+	{
+		// Останавливаем таймер отрисовки
+		_updateTimer.Stop();
+
+		// Останавливаем запись датчика
+		Sensor.Stop();
+
+		// Останавливаем таймер отображения данных
+		_updateValueTimer.Stop();
+
+		_plotFollowingManager.Stop();
+	}
+
+	public void Pause()
+	{
+		IsPaused = true;
+		_plotFollowingManager.Pause();
+		_tracker.IsVisible = false;
+
+		UpdateLineChart();
+
+		_plotFollowingManager.UpdateAxisLimits();
+
+		Update();
+	}
+
+	public void Play()
+	{
+		IsPaused = false;
+		_plotFollowingManager.Play();
+	}
+
+
+	private void AddValue(double value)
+	{
+		// IsNormal is false for NaN, infinities, zero and subnormal values. A reading of exactly 0
+		// is therefore also skipped and flagged.
+		LastValueIsNaN = !double.IsNormal(value);
+
+		if (LastValueIsNaN)
+			return;
+
+		// Time counts from construction, not from Start.
+		var timeSpan = DateTime.Now - _startTime;
+
+		_time.Add(timeSpan.TotalSeconds);
+		_values.Add(value);
+
+		// While paused, samples still accumulate but the chart stays frozen.
+		if (!IsPaused)
+			UpdateLineChart();
+	}
+
+	public void UpdateLineChart()
+	{
+		// Copies both lists on every call, so the cost grows with the sample count.
+		var (time, values) = GetData();
+
+		_lineChart.Update(time, values);
+	}
+
+	public void AddLineChartToPlot(Plot plot)
+	{
+		plot.Add(_lineChart);
+	}
+
+	public (double[] time, double[] values) GetData()
+	{
+		return new ValueTuple<double[], double[]>(_time.ToArray(), _values.ToArray());
+	}
+
+	public (double time, double value) GetData(int index)
+	{
+		return new ValueTuple<double, double>(_time[index], _values[index]);
+	}
+
+	/// <summary>
+	/// Returns the first sample at or after timePivot, clamped to the last one, not the strictly
+	/// nearest. With times 0, 1 and 2, a pivot of 1.2 or 5 gives t=2 and a pivot of −1 gives t=0.
+	/// </summary>
+	public Point GetPointNearestX(double timePivot)
+	{
+		if (_time.Count < 1)
+			return new Point(0, 0);
+
+		var index = _time.BinarySearch(timePivot);
+
+		if (index < 0)
+			index = ~index;
+
+		index = Math.Clamp(index, 0, _time.Count - 1);
+
+		return new Point(_time[index], _values[index]);
+	}
+
+
+	public double LastValue => _values.Last();
+	public bool LastValueIsNaN { get; private set; }
+
+	private void OnMouseMove(object? sender, PointerEventArgs e)
+	{
+		var mouseCoordinates = Plot.GetMouseCoordinates();
+
+		// The index comes from the chart's possibly older copy. The lists only grow, so the index
+		// stays valid for GetData.
+		var (pointX, pointY, index) = _lineChart.GetPointNearestX(mouseCoordinates.x);
+
+		var (time, value) = GetData(index);
+
+		// The tooltip snaps to the data point rather than to the cursor.
+		_tracker.X = pointX;
+		_tracker.Y = pointY;
+		_tracker.Label = $"{Sensor.Name}" +
+		                 $"\r\n{value} {Sensor.Unit}" +
+		                 "\r\nt: " + TimeConverter.SecondsToString(time);
+
+		if (IsPaused)
+			Plot.Render();
+	}
+
+	/// <summary>
+	/// Anchored to the last sample time. With the last sample at 100 s and ExperimentTime 60, X
+	/// runs from 70 to 103.
+	/// </summary>
+	public void ResetZoom()
+	{
+		// Get X last time
+		var timeNow = _time.LastOrDefault();
+		if (_time.Count < 1)
+			timeNow = 0;
+
+		Plot.Plot.SetAxisLimits(
+			timeNow - Settings.ExperimentTime / 2,
+			timeNow + 3,
+			MinLimit,
+			MaxLimit
+		);
+	}
+
+	public void ApplyYAxisLimits()
+	{
+		Plot.Plot.SetOuterViewLimits(
+			double.NegativeInfinity,
+			double.PositiveInfinity,
+			MinLimit,
+			MaxLimit
+		);
+
+		// Recentres the view inside the new Y bounds.
+		ResetZoom();
+	}
+}

@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace TallaVia.Views;
+
+public partial class CalibrationView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; named controls exist only after this.
+    /// </summary>
+    public CalibrationView()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}
