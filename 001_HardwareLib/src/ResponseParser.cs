@@ -159,7 +159,7 @@ public static class ResponseParser {
         // A record count of 0 is reported as 1.
         archiveSettings.RecordsCount = buffer[8] == 0 ? (byte)1 : buffer[8];
         archiveSettings.ArchiveStatus = (ArchiveStatus)buffer[9];
-        if (archiveSettings.ArchiveStatus != ArchiveStatus.Idle ) {
+        if (archiveSettings.ArchiveStatus != ArchiveStatus.Empty ) {
             // The year is stored as an offset from 2000, so 24 gives 2024. Out-of-range date
             // fields make the DateTime constructor throw ArgumentOutOfRangeException.
             var year = 2000 + buffer[11];

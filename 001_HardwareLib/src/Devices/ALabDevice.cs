@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reactive.Linq;
+using ReactiveUI.Primitives.Signals;
 using System.Threading;
 using System.Threading.Tasks;
 using HardwareLib.Dto;
@@ -125,8 +125,8 @@ public abstract class ALabDevice : ReactiveObject, ILabDevice
         await Update();
         // First status refresh comes 100 ms after Init, then one every 5000 ms, on the ReactiveUI
         // main-thread scheduler.
-        _updateArchiveStatusTimer = Observable
-            .Timer(TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(UpdateArchiveStatusIntervalMs), RxApp.MainThreadScheduler)
+        _updateArchiveStatusTimer = Signal
+            .Timer(TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(UpdateArchiveStatusIntervalMs), RxSchedulers.MainThreadScheduler)
             .Subscribe(async _ => await UpdateArchiveStatus());
 
 

@@ -6,5 +6,6 @@ namespace HardwareLib.Enums;
 public enum ConnectionType
 {
     Bluetooth = 0,
-    Usb = 1
+    Usb = 1,
+    Unknown = 2
 }

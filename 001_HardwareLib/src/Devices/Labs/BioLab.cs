@@ -69,12 +69,12 @@ internal class BioLab : ALabDevice
         // stays 1.
         Sensors.Add(new SensorDevice(this, SensorType.HumiditySensor, userDelta: _humidityUserDelta));
 
-        _lightFactoryDelta = rawFactoryValues.delta_HumiditySensor;
-        _lightUserDelta = rawUserValues.delta_HumiditySensor;
+        _lightFactoryDelta = rawFactoryValues.delta_LightSensor;
+        _lightUserDelta = rawUserValues.delta_LightSensor;
         Sensors.Add(new SensorDevice(this, SensorType.LightSensor, userDelta: _lightUserDelta));
 
-        _tOutsideFactoryDelta = rawFactoryValues.delta_HumiditySensor;
-        _tOutsideUserDelta = rawUserValues.delta_HumiditySensor;
+        _tOutsideFactoryDelta = rawFactoryValues.delta_ToutSensor;
+        _tOutsideUserDelta = rawUserValues.delta_TempOutsideSensor;
         Sensors.Add(new SensorDevice(this, SensorType.TempOutsideSensor, userDelta: _tOutsideUserDelta));
     }
 
@@ -138,7 +138,7 @@ internal class BioLab : ALabDevice
         Values[SensorType.TempSensor] = GetConvertedSingle(rawValues, 24, tempK, tempD);
         Values[SensorType.PhSensor] = GetConvertedSingle(rawValues, 16, _pHFactoryMultiplier * 1000, _pHFactoryDelta);
         Values[SensorType.HumiditySensor] = GetConvertedUShort(rawValues, 44, 0.01f, _humidityFactoryDelta);
-        Values[SensorType.LightSensor] = GetConvertedSingle(rawValues, 40, _lightFactoryDelta);
+        Values[SensorType.LightSensor] = GetConvertedSingle(rawValues, 40, 1, _lightFactoryDelta);
         Values[SensorType.TempOutsideSensor] = GetConvertedShort(rawValues, 12, 0.01f, _tOutsideFactoryDelta);
     }
 
@@ -164,10 +164,12 @@ internal class BioLab : ALabDevice
                 float tempD = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
                 // Archive values bypass SensorDevice, so user calibration is applied here too.
                 temperature[i] = GetConvertedSingle(archive, 20 + itemByteLength * i, tempK, tempD, _temperatureUserMultiplier, _temperatureUserDelta);
-                ph[i] = GetConvertedSingle(archive, 18 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
-                humidity[i] = GetConvertedShort(archive, 40 + 64 * i, 1, _humidityFactoryDelta, 1f, _humidityUserDelta);
+                ph[i] = GetConvertedSingle(archive, 12 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
+                // As live, humidity and outside temperature are cut to whole units before the user
+                // delta is added.
+                humidity[i] = GetConvertedShort(archive, 40 + 64 * i, 0.01f, _humidityFactoryDelta) + _humidityUserDelta;
                 light[i] = GetConvertedSingle(archive, 36 + 64 * i, 1, _lightFactoryDelta, 1f, _lightUserDelta);
-                tempOutside[i] = GetConvertedSingle(archive, 8 + 64 * i, 1, _tOutsideFactoryDelta, 1f, _tOutsideUserDelta) * 0.01f;
+                tempOutside[i] = GetConvertedShort(archive, 8 + 64 * i, 0.01f, _tOutsideFactoryDelta) + _tOutsideUserDelta;
             }
 
             // Series order matches the Sensors list built in SetupSensors.

@@ -272,10 +272,10 @@ internal class ChemLab : ALabDevice
 		float factoryDelta = 0f;
 		float userMultiplier = 1f;
 		float userDelta = 0f;
-		// The range is read once, from byte 7 of the first record, and applied to every record.
-		// The archive needs at least 8 bytes, otherwise IndexOutOfRangeException is thrown. K0 or
+		// The range is read once, from byte 1 of the first record, and applied to every record.
+		// The archive needs at least 2 bytes, otherwise IndexOutOfRangeException is thrown. K0 or
 		// an unlisted mode keeps identity pairs.
-		ConductometerMode conductometerMode = (ConductometerMode)archive[7];
+		ConductometerMode conductometerMode = (ConductometerMode)archive[1];
 		switch (conductometerMode)
 		{
 		case ConductometerMode.K1:

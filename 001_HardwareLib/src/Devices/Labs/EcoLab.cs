@@ -6,7 +6,7 @@ using HardwareLib.Interfaces;
 namespace HardwareLib.Devices.Labs;
 
 /// <summary>
-/// Adds no overrides, so all behavior comes from ALabDevice.
+/// No Eco sensor is known, so it builds none: no readings, an empty archive and no calibration.
 /// </summary>
 internal class EcoLab : ALabDevice
 {
@@ -15,5 +15,28 @@ internal class EcoLab : ALabDevice
 	internal EcoLab(CommandTranslator commandTranslator, DeviceInfo deviceInfo)
 		: base(commandTranslator, deviceInfo)
 	{
+	}
+
+	protected override void SetupSensors(FactorySettings rawFactoryValues, UserSettings rawUserValues)
+	{
+		base.Sensors = new List<ISensorDevice>();
+	}
+
+	protected override void SetCalibrationData(SensorType sensorType, float multiplier = 1f, float delta = 0f)
+	{
+	}
+
+	protected override UserCalibrationData GetUserSettings()
+	{
+		return new UserCalibrationData();
+	}
+
+	protected override void UpdateValues(byte[] rawValues)
+	{
+	}
+
+	protected override IList<ArchiveData> ParseArchive(byte[] archive)
+	{
+		return new List<ArchiveData>();
 	}
 }

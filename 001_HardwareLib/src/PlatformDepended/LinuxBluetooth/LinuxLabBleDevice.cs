@@ -1,13 +1,14 @@
 using HardwareLib.Exceptions;
 using HardwareLib.Extensions;
-using Plugin.BlueZ;
-using Plugin.BlueZ.Extensions;
+using Linux.Bluetooth;
+using Linux.Bluetooth.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using Tmds.DBus;
+using DisconnectedException = HardwareLib.Exceptions.DisconnectedException;
 
 namespace HardwareLib.PlatformDepended.LinuxBluetooth
 {
