@@ -19,6 +19,8 @@ public class CommandTranslator {
     private readonly IConnectionAdapter _connectionAdapter;
     private readonly DeviceInfo _device;
     private readonly bool _useShortCommands;
+    // One exchange at a time: the poll, the status refresh and the user's calls share one unit.
+    private readonly SemaphoreSlim _exchangeLock = new(1, 1);
 
     public event Action<Exception>? OnDisconnected;
     public bool IsDisconnected { get; private set; }
@@ -209,6 +211,7 @@ public class CommandTranslator {
         if (IsDisconnected) {
             return null;
         }
+        await _exchangeLock.WaitAsync();
         try {
             for (var attempt = RequestAttempts; attempt > 0; attempt--) {
                 var response = await _connectionAdapter.SendWithResponse(_device, request, timout, cancellationToken);
@@ -229,6 +232,9 @@ public class CommandTranslator {
             OnDisconnected?.Invoke(e);
         }
         catch (Exception) {
+        }
+        finally {
+            _exchangeLock.Release();
         }
 
         return null;

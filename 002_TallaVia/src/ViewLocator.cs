@@ -12,7 +12,7 @@ namespace TallaVia
     public class ViewLocator : IDataTemplate
     {
 
-        public IControl Build(object data)
+        public Control Build(object data)
         {
             // Every "ViewModel" in the full name is replaced, the namespace included; for example,
             // TallaVia.ViewModels.ArchiveViewModel becomes TallaVia.Views.ArchiveView.

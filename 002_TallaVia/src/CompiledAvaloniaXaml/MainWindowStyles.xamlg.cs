@@ -36,20 +36,20 @@ namespace CompiledAvaloniaXaml
                 }
                 var border = new Border();
                 ((ISupportInitialize)border).BeginInit();
-                AvaloniaObjectExtensions.Bind(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), null);
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
                 // A radius of 19 on every corner fully rounds the ends only while the bound height
                 // is at most 38. For example, at a height of 38 the ends are half-circles, and at
                 // 60 the corners are just rounded.
                 border.CornerRadius = new CornerRadius(19.0, 19.0, 19.0, 19.0);
-                AvaloniaObjectExtensions.Bind(border, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
+                border.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
                 var content = new ContentControl();
                 ((ISupportInitialize)content).BeginInit();
                 border.Child = content;
-                AvaloniaObjectExtensions.Bind(content, ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), null);
+                content.Bind(ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
                 // The control's VerticalContentAlignment and HorizontalContentAlignment drive the
                 // inner host's own alignment, so they place the content within the border.
-                AvaloniaObjectExtensions.Bind(content, Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty), null);
-                AvaloniaObjectExtensions.Bind(content, Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty), null);
+                content.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+                content.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
                 // Text colour and size are fixed here and do not follow the styled control's
                 // Foreground or FontSize.
                 content.Foreground = (IBrush)new BrushConverter().ConvertFrom(context, CultureInfo.InvariantCulture, "White");
@@ -78,7 +78,7 @@ namespace CompiledAvaloniaXaml
                 var image = new Image();
                 ((ISupportInitialize)image).BeginInit();
                 image.Source = (IImage)new BitmapTypeConverter().ConvertFrom(context, CultureInfo.InvariantCulture, "/Assets/Img/Cross.png");
-                AvaloniaObjectExtensions.Bind(image, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
+                image.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
                 ((ISupportInitialize)image).EndInit();
                 return image;
             }
@@ -99,15 +99,15 @@ namespace CompiledAvaloniaXaml
                 }
                 var border = new Border();
                 ((ISupportInitialize)border).BeginInit();
-                AvaloniaObjectExtensions.Bind(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), null);
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
                 border.CornerRadius = new CornerRadius(19.0, 19.0, 19.0, 19.0);
-                AvaloniaObjectExtensions.Bind(border, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
+                border.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
                 var content = new ContentControl();
                 ((ISupportInitialize)content).BeginInit();
                 border.Child = content;
-                AvaloniaObjectExtensions.Bind(content, ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), null);
-                AvaloniaObjectExtensions.Bind(content, Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty), null);
-                AvaloniaObjectExtensions.Bind(content, Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty), null);
+                content.Bind(ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+                content.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+                content.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
                 content.Foreground = (IBrush)new BrushConverter().ConvertFrom(context, CultureInfo.InvariantCulture, "White");
                 content.FontSize = 20.0;
                 ((ISupportInitialize)content).EndInit();
@@ -133,7 +133,7 @@ namespace CompiledAvaloniaXaml
                 var image = new Image();
                 ((ISupportInitialize)image).BeginInit();
                 image.Source = (IImage)new BitmapTypeConverter().ConvertFrom(context, CultureInfo.InvariantCulture, "/Assets/Img/Check.png");
-                AvaloniaObjectExtensions.Bind(image, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
+                image.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
                 ((ISupportInitialize)image).EndInit();
                 return image;
             }
@@ -160,7 +160,7 @@ namespace CompiledAvaloniaXaml
                 context.AvaloniaNameScope.Register("_border_circle", border);
                 border.Width = 30.0;
                 border.Height = 30.0;
-                AvaloniaObjectExtensions.Bind(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), null);
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
                 // Avalonia clamps a corner radius to the available size, so 50 on a 30 by 30 box
                 // gives a full circle.
                 border.CornerRadius = new CornerRadius(50.0, 50.0, 50.0, 50.0);
@@ -202,9 +202,9 @@ namespace CompiledAvaloniaXaml
                 ((ISupportInitialize)border).BeginInit();
                 border.Name = "_border_circle";
                 context.AvaloniaNameScope.Register("_border_circle", border);
-                AvaloniaObjectExtensions.Bind(border, Layoutable.WidthProperty, new TemplateBinding(Layoutable.WidthProperty), null);
-                AvaloniaObjectExtensions.Bind(border, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
-                AvaloniaObjectExtensions.Bind(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), null);
+                border.Bind(Layoutable.WidthProperty, new TemplateBinding(Layoutable.WidthProperty));
+                border.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
                 border.CornerRadius = new CornerRadius(50.0, 50.0, 50.0, 50.0);
                 var arrow = new Polyline();
                 ((ISupportInitialize)arrow).BeginInit();
@@ -240,21 +240,21 @@ namespace CompiledAvaloniaXaml
                 }
                 var border = new Border();
                 ((ISupportInitialize)border).BeginInit();
-                AvaloniaObjectExtensions.Bind(border, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), null);
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
                 // The same rule applies as for the other pills: the ends are fully round only
                 // while the bound height is 38 or less.
                 border.CornerRadius = new CornerRadius(19.0, 19.0, 19.0, 19.0);
-                AvaloniaObjectExtensions.Bind(border, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
-                AvaloniaObjectExtensions.Bind(border, Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty), null);
-                AvaloniaObjectExtensions.Bind(border, Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty), null);
+                border.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
+                border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+                border.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
                 var content = new ContentControl();
                 ((ISupportInitialize)content).BeginInit();
                 border.Child = content;
-                AvaloniaObjectExtensions.Bind(content, ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), null);
-                AvaloniaObjectExtensions.Bind(content, Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty), null);
-                AvaloniaObjectExtensions.Bind(content, Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty), null);
+                content.Bind(ContentControl.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+                content.Bind(Layoutable.VerticalAlignmentProperty, new TemplateBinding(ContentControl.VerticalContentAlignmentProperty));
+                content.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
                 content.Foreground = (IBrush)new BrushConverter().ConvertFrom(context, CultureInfo.InvariantCulture, "Black");
-                AvaloniaObjectExtensions.Bind(content, TemplatedControl.FontSizeProperty, new TemplateBinding(TemplatedControl.FontSizeProperty), null);
+                content.Bind(TemplatedControl.FontSizeProperty, new TemplateBinding(TemplatedControl.FontSizeProperty));
                 ((ISupportInitialize)content).EndInit();
                 ((ISupportInitialize)border).EndInit();
                 return border;
@@ -318,8 +318,8 @@ namespace CompiledAvaloniaXaml
                 border.Child = image;
                 // The image sets no size of its own, so an unset size on the styled control leaves
                 // the image to size itself from its Source.
-                AvaloniaObjectExtensions.Bind(image, Layoutable.WidthProperty, new TemplateBinding(Layoutable.WidthProperty), null);
-                AvaloniaObjectExtensions.Bind(image, Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty), null);
+                image.Bind(Layoutable.WidthProperty, new TemplateBinding(Layoutable.WidthProperty));
+                image.Bind(Layoutable.HeightProperty, new TemplateBinding(Layoutable.HeightProperty));
                 ((ISupportInitialize)image).EndInit();
                 ((ISupportInitialize)border).EndInit();
                 return border;

@@ -40,8 +40,7 @@ public class BitmapAssetValueConverter : IValueConverter
             uri = new Uri($"avares://{assemblyName}{rawUri}");
         }
 
-        var assets = AvaloniaLocator.Current.GetService<IAssetLoader>();
-        return new Bitmap(assets?.Open(uri));
+        return new Bitmap(AssetLoader.Open(uri));
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -23,9 +23,9 @@ public class PlotFollowingManager
     public PlotFollowingManager(AvaPlot plot, int updatesPerSecond1)
     {
         _plot = plot;
-        var limits = plot.Plot.GetAxisLimits(0, 0);
-        _currentViewMin = limits.XMin;
-        _currentViewMax = limits.XMax;
+        var limits = plot.Plot.Axes.GetLimits();
+        _currentViewMin = limits.Left;
+        _currentViewMax = limits.Right;
         
         // For example, 20 updates per second gives a 50 ms interval. Zero makes the interval
         // infinite, and FromSeconds throws.
@@ -79,8 +79,8 @@ public class PlotFollowingManager
         else
         {
             // The current limits are read back so that user pan or zoom is kept and shifted along.
-            var max = _plot.Plot.GetAxisLimits(0, 0).XMax;
-            var min = _plot.Plot.GetAxisLimits(0,0).XMin;
+            var max = _plot.Plot.Axes.GetLimits().Right;
+            var min = _plot.Plot.Axes.GetLimits().Left;
             
             _currentViewMin = min + deltaSeconds;
             _currentViewMax = max + deltaSeconds;
@@ -92,6 +92,6 @@ public class PlotFollowingManager
 
     public void UpdateAxisLimits()
     { 
-        _plot.Plot.SetAxisLimits(_currentViewMin, _currentViewMax);
+        _plot.Plot.Axes.SetLimitsX(_currentViewMin, _currentViewMax);
     }
 }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Collections.Generic;
 using Avalonia.Media.Imaging;
 using HardwareLib.Constants;
-using HardwareLib.Data;
 
 namespace TallaVia.Helpers;
 
@@ -18,20 +17,20 @@ public class SensorIconConverter : IValueConverter
     /// </summary>
     public static readonly Dictionary<SensorType, string> SensorIcons = new()
     {
-        [SensorType.TemperatureInAir] = "/Assets/Img/Sensors/Temp_1.png",
-        [SensorType.AtmosphericPressure] = "/Assets/Img/Sensors/Pressure.png",
-        [SensorType.MagneticInduction] = "/Assets/Img/Sensors/Tesla.png",
-        [SensorType.Voltage] = "/Assets/Img/Sensors/Voltage.png",
-        [SensorType.Current] = "/Assets/Img/Sensors/Amper.png",
-        [SensorType.AccelerationComponentX] = "/Assets/Img/Sensors/Accelerometr.png",
-        [SensorType.AccelerationComponentY] = "/Assets/Img/Sensors/Accelerometr.png",
-        [SensorType.AccelerationComponentZ] = "/Assets/Img/Sensors/Accelerometr.png",
-        [SensorType.ElectricalConductivity] = "/Assets/Img/Sensors/Electrical_conduct.png",
-        [SensorType.Humidity] = "/Assets/Img/Sensors/Humidity.png",
-        [SensorType.Illumination] = "/Assets/Img/Sensors/Illumination.png",
-        [SensorType.TemperatureOfTheSoilOrLiquid] = "/Assets/Img/Sensors/Temp_2.png",
-        [SensorType.SolutionColorParameters] = "/Assets/Img/Sensors/Colorimeter.png",
-        [SensorType.Acidity] = "/Assets/Img/Sensors/pH.png"
+        [SensorType.TempOutsideSensor] = "/Assets/Img/Sensors/Temp_1.png",
+        [SensorType.AbsolutePressureSensor] = "/Assets/Img/Sensors/Pressure.png",
+        [SensorType.TeslameterSensor] = "/Assets/Img/Sensors/Tesla.png",
+        [SensorType.VoltmeterSensor] = "/Assets/Img/Sensors/Voltage.png",
+        [SensorType.AmpermetrSensor] = "/Assets/Img/Sensors/Amper.png",
+        [SensorType.AccelerometerXSensor] = "/Assets/Img/Sensors/Accelerometr.png",
+        [SensorType.AccelerometerYSensor] = "/Assets/Img/Sensors/Accelerometr.png",
+        [SensorType.AccelerometerZSensor] = "/Assets/Img/Sensors/Accelerometr.png",
+        [SensorType.ElectricalConductivitySensor] = "/Assets/Img/Sensors/Electrical_conduct.png",
+        [SensorType.HumiditySensor] = "/Assets/Img/Sensors/Humidity.png",
+        [SensorType.LightSensor] = "/Assets/Img/Sensors/Illumination.png",
+        [SensorType.TempSensor] = "/Assets/Img/Sensors/Temp_2.png",
+        [SensorType.ColorimeterSensor] = "/Assets/Img/Sensors/Colorimeter.png",
+        [SensorType.PhSensor] = "/Assets/Img/Sensors/pH.png"
     };
     
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

@@ -6,9 +6,11 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using DynamicData;
 using ReactiveUI;
-using ScottPlot.Plottable;
-using Tooltip = ScottPlot.Plottable.Tooltip;
+using ScottPlot.Interactivity.UserActionResponses;
+using ScottPlot.TickGenerators;
+using Tooltip = ScottPlot.Plottables.Tooltip;
 using TallaVia.Helpers;
+using TallaVia.Helpers.Extensions;
 
 namespace TallaVia.Models;
 
@@ -65,39 +67,39 @@ public class MultiSensorPlot : ReactiveObject
         
         Plot = new ScottPlot.Avalonia.AvaPlot();
         
-        Plot.RightClicked -= Plot.DefaultRightClickEvent;
+        Plot.UserInputProcessor.UserActionResponses.RemoveAll(r => r is SingleClickContextMenu);
         
         foreach (var sensorPlot in sensorPlotPlots)
         {
-            // The ScatterPlot object itself is added, so this plot and the sensor's own plot draw
-            // the same chart and see the same data.
+            // A scatter over the sensor's own data source and styles is added, so this plot and the
+            // sensor's own plot draw the same chart and see the same data.
             sensorPlot.AddLineChartToPlot(Plot.Plot);
         }
         
-        _tracker = Plot.Plot.AddTooltip(".", 10, 10);
+        _tracker = Plot.Plot.Add.Tooltip(10, 10, ".", 10, 10);
         _tracker.IsVisible = false;
         
-        Plot.Plot.XAxis.Label($"Время [{Settings.TimeFormatString}]");
+        Plot.Plot.XLabel($"Время [{Settings.TimeFormatString}]");
 
 
-        Plot.Plot.XAxis.TickLabelFormat(TimeConverter.SecondsToString);
+        Plot.Plot.Axes.Bottom.TickGenerator = new NumericAutomatic { LabelFormatter = TimeConverter.SecondsToString };
         
         Plot.PointerReleased += OnMouseClick;
 
-        Plot.PointerLeave += (_, _) =>
+        Plot.PointerExited += (_, _) =>
         {
             if (_tracker != null)
                 _tracker.IsVisible = false;
         };
 
-        Plot.PointerEnter += (_, _) =>
+        Plot.PointerEntered += (_, _) =>
         {
             if (_tracker != null)
                 _tracker.IsVisible = true;
         };
         
         // Set default limits
-        Plot.Plot.SetAxisLimits(-Settings.ExperimentTime / 2 ,Settings.ExperimentTime / 2);
+        Plot.Plot.Axes.SetLimitsX(-Settings.ExperimentTime / 2 ,Settings.ExperimentTime / 2);
         // Min and Max throw on an empty collection, so at least one sensor plot is required. For
         // example, ranges −2..2 and 0..500 give Y limits −2..500.
         MinLimit = sensorPlotPlots.Min(s => s.Sensor.SelectedRange.Min);
@@ -126,7 +128,7 @@ public class MultiSensorPlot : ReactiveObject
             sensorPlot.UpdateLineChart();
         }
         
-        Plot.Render();
+        Plot.Refresh();
     }
 
     public void Start()
@@ -169,7 +171,7 @@ public class MultiSensorPlot : ReactiveObject
     /// </summary>
     private void OnMouseClick(object? sender, PointerEventArgs e)
     {
-        var (x, y) = Plot.GetMouseCoordinates();
+        var (x, y) = Plot.GetMouseCoordinates(e);
 
         var currentPoint = new Point(x, y);
         
@@ -197,16 +199,16 @@ public class MultiSensorPlot : ReactiveObject
 
         var (pointX, pointY) = nearestSensor.GetPointNearestX(x);
         
-        _tracker.X = x;
-        _tracker.Y = y;
-        _tracker.Label = 
+        _tracker.TipLocation = new(x, y);
+        _tracker.LabelLocation = new(x, y);
+        _tracker.LabelText = 
             $"{nearestSensor.Sensor.Name}" +
-            $"\r\n{pointY} {nearestSensor.Sensor.Unit}" +
-            "\r\nt: " + TimeConverter.SecondsToString(pointX);
+            $"\n{pointY} {nearestSensor.Sensor.Unit}" +
+            "\nt: " + TimeConverter.SecondsToString(pointX);
 
         // While paused the timer skips rendering, so the new label is drawn here.
         if (IsPaused)
-            Plot.Render();
+            Plot.Refresh();
     }
     
     public void ResetZoom()
@@ -215,7 +217,7 @@ public class MultiSensorPlot : ReactiveObject
         // runs from 70 to 103.
         var timeNow = (DateTime.Now - _startTime).TotalSeconds;
         
-        Plot.Plot.SetAxisLimits(
+        Plot.Plot.Axes.SetLimits(
             timeNow - Settings.ExperimentTime / 2,
             timeNow + 3,
             MinLimit,
@@ -237,6 +239,6 @@ public class MultiSensorPlot : ReactiveObject
     public void ApplyYAxisFixed()
     {
         // Setting IsFixed has no effect until this is called.
-        Plot.Configuration.LockVerticalAxis = IsFixed;
+        Plot.LockVerticalAxis(IsFixed);
     }
 }

@@ -1,16 +1,18 @@
 using System.Collections.Generic;
 using System;
-using System.Drawing;
+using Color = ScottPlot.Colors;
 using System.Linq;
 using Avalonia.Input;
 using Avalonia.Threading;
 using ReactiveUI;
 using ScottPlot;
-using ScottPlot.Plottable;
+using ScottPlot.Interactivity.UserActionResponses;
+using ScottPlot.TickGenerators;
 using TallaVia.Helpers;
 using TallaVia.Helpers.Extensions;
 using TallaVia.Models.Sensors.Base;
-using Tooltip = ScottPlot.Plottable.Tooltip;
+using ScatterPlot = ScottPlot.Plottables.Scatter;
+using Tooltip = ScottPlot.Plottables.Tooltip;
 
 
 namespace TallaVia.Models;
@@ -73,7 +75,7 @@ public class SensorPlot : ReactiveObject
 		set
 		{
 			this.RaiseAndSetIfChanged(ref _isFixed, value);
-			Plot.Configuration.LockVerticalAxis = value;
+			Plot.LockVerticalAxis(value);
 		}
 	}
 
@@ -101,7 +103,7 @@ public class SensorPlot : ReactiveObject
 
 		Plot = new ScottPlot.Avalonia.AvaPlot();
 
-		Plot.RightClicked -= Plot.DefaultRightClickEvent;
+		Plot.UserInputProcessor.UserActionResponses.RemoveAll(r => r is SingleClickContextMenu);
 
 		// Добавляем точки в массив
 		_time.Add(0);
@@ -109,7 +111,7 @@ public class SensorPlot : ReactiveObject
 		_values.Add(sensor.LastValue);
 
 		// Create the line chart
-		_lineChart = Plot.Plot.AddScatter(_time.ToArray(), _values.ToArray());
+		_lineChart = Plot.Plot.Add.Scatter(_time, _values);
 		_lineChart.MarkerSize = (float)Sensor.MarkerSize;
 		_lineChart.MarkerColor = Sensor.MarkerColor.ToColor();
 		_lineChart.LineWidth = Sensor.LineSize;
@@ -125,25 +127,25 @@ public class SensorPlot : ReactiveObject
 				break;
 		}
 
-		_tracker = Plot.Plot.AddTooltip(".", 10, 10);
+		_tracker = Plot.Plot.Add.Tooltip(10, 10, ".", 10, 10);
 		_tracker.IsVisible = false;
 
-		Plot.Plot.XAxis.Label($"Время [ {Settings.TimeFormatString} ]");
+		Plot.Plot.XLabel($"Время [ {Settings.TimeFormatString} ]");
 
-		Plot.Plot.XAxis.TickLabelFormat(TimeConverter.SecondsToString);
+		Plot.Plot.Axes.Bottom.TickGenerator = new NumericAutomatic { LabelFormatter = TimeConverter.SecondsToString };
 
-		Plot.Plot.YAxis.Label(sensor.Name + " [" + sensor.Unit + "]");
+		Plot.Plot.YLabel(sensor.Name + " [" + sensor.Unit + "]");
 
 		Plot.PointerMoved += OnMouseMove;
 
-		Plot.PointerLeave += (_, _) => { _tracker.IsVisible = false; };
+		Plot.PointerExited += (_, _) => { _tracker.IsVisible = false; };
 
-		Plot.PointerEnter += (_, _) => { _tracker.IsVisible = true; };
+		Plot.PointerEntered += (_, _) => { _tracker.IsVisible = true; };
 
 
 		// Set default limits
-		Plot.Plot.SetAxisLimits(-Settings.ExperimentTime / 2, Settings.ExperimentTime / 2);
-		Plot.Configuration.ScrollWheelZoom = false;
+		Plot.Plot.Axes.SetLimitsX(-Settings.ExperimentTime / 2, Settings.ExperimentTime / 2);
+		Plot.UserInputProcessor.UserActionResponses.RemoveAll(r => r is MouseWheelZoom);
 
 		MinLimit = sensor.SelectedRange.Min;
 		MaxLimit = sensor.SelectedRange.Max;
@@ -170,7 +172,7 @@ public class SensorPlot : ReactiveObject
 		if (IsPaused)
 			return;
 
-		Plot.Render(false);
+		Plot.Refresh();
 	}
 
 	public void Start()
@@ -243,15 +245,14 @@ public class SensorPlot : ReactiveObject
 
 	public void UpdateLineChart()
 	{
-		// Copies both lists on every call, so the cost grows with the sample count.
-		var (time, values) = GetData();
-
-		_lineChart.Update(time, values);
+		// The chart reads both lists in place and draws the samples up to the last one added before
+		// this call.
+		_lineChart.MaxRenderIndex = _time.Count - 1;
 	}
 
 	public void AddLineChartToPlot(Plot plot)
 	{
-		plot.Add(_lineChart);
+		plot.Add.Plottable(new ScatterPlot(_lineChart.Data) { LineStyle = _lineChart.LineStyle, MarkerStyle = _lineChart.MarkerStyle });
 	}
 
 	public (double[] time, double[] values) GetData()
@@ -289,23 +290,23 @@ public class SensorPlot : ReactiveObject
 
 	private void OnMouseMove(object? sender, PointerEventArgs e)
 	{
-		var mouseCoordinates = Plot.GetMouseCoordinates();
+		var mouseCoordinates = Plot.GetMouseCoordinates(e);
 
-		// The index comes from the chart's possibly older copy. The lists only grow, so the index
+		// The index comes from the chart's possibly older view. The lists only grow, so the index
 		// stays valid for GetData.
-		var (pointX, pointY, index) = _lineChart.GetPointNearestX(mouseCoordinates.x);
+		var (pointX, pointY, index) = _lineChart.GetNearestX(new(mouseCoordinates.x, mouseCoordinates.y), Plot.Plot.LastRender, float.PositiveInfinity);
 
 		var (time, value) = GetData(index);
 
 		// The tooltip snaps to the data point rather than to the cursor.
-		_tracker.X = pointX;
-		_tracker.Y = pointY;
-		_tracker.Label = $"{Sensor.Name}" +
-		                 $"\r\n{value} {Sensor.Unit}" +
-		                 "\r\nt: " + TimeConverter.SecondsToString(time);
+		_tracker.TipLocation = new(pointX, pointY);
+		_tracker.LabelLocation = new(pointX, pointY);
+		_tracker.LabelText = $"{Sensor.Name}" +
+		                 $"\n{value} {Sensor.Unit}" +
+		                 "\nt: " + TimeConverter.SecondsToString(time);
 
 		if (IsPaused)
-			Plot.Render();
+			Plot.Refresh();
 	}
 
 	/// <summary>
@@ -319,7 +320,7 @@ public class SensorPlot : ReactiveObject
 		if (_time.Count < 1)
 			timeNow = 0;
 
-		Plot.Plot.SetAxisLimits(
+		Plot.Plot.Axes.SetLimits(
 			timeNow - Settings.ExperimentTime / 2,
 			timeNow + 3,
 			MinLimit,

@@ -1,7 +1,7 @@
 using ScottPlot.Avalonia;
 using HardwareLib.Dto;
 using HardwareLib.Enums;
-using ScottPlot.Plottable;
+using ScatterPlot = ScottPlot.Plottables.Scatter;
 using HardwareLib.Constants;
 using Avalonia.Media;
 using ReactiveUI;
@@ -38,7 +38,7 @@ namespace TallaVia.ViewModels
             {
                 Scatter.IsVisible = value;
                 _isEnabled = value;
-                _plot.Render(false);
+                _plot.Refresh();
             }
         }
 

@@ -5,17 +5,18 @@ using HardwareLib.Dto;
 using ReactiveUI;
 using ScottPlot;
 using ScottPlot.Avalonia;
-using ScottPlot.Plottable;
+using ScottPlot.TickGenerators;
+using ScatterPlot = ScottPlot.Plottables.Scatter;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using TallaVia.Helpers;
 using TallaVia.Helpers.Extensions;
 using TallaVia.Models;
 using TallaVia.ViewModels.Base;
-using Tooltip = ScottPlot.Plottable.Tooltip;
+using Tooltip = ScottPlot.Plottables.Tooltip;
 
 namespace TallaVia.ViewModels;
 
@@ -88,7 +89,7 @@ public class ArchiveViewModel : ViewModelBase
         }
 
         Table.Classes.Add("SensorsDataGrid");
-        Table.Items = _rows;
+        Table.ItemsSource = _rows;
         Table.IsReadOnly = true;
         Table.AutoGenerateColumns = false;
 
@@ -96,9 +97,9 @@ public class ArchiveViewModel : ViewModelBase
         Table.Columns.Add(new DataGridTextColumn()
         {
             Header = "Время (" + Settings.TimeFormatString + ")",
-            Binding = new Avalonia.Data.Binding("[0]", Avalonia.Data.BindingMode.OneWay)
+            Binding = new Avalonia.Data.Binding("[0]")
             {
-                Converter = new TimeConverter()
+                Mode = Avalonia.Data.BindingMode.OneWay, Converter = new TimeConverter()
             }
         });
 
@@ -109,7 +110,7 @@ public class ArchiveViewModel : ViewModelBase
             Table.Columns.Add(new DataGridTextColumn()
             {
                 Header = currentName + " (" + Archives[i].Unit + ")",
-                Binding = new Avalonia.Data.Binding($"[{i + 1}]", Avalonia.Data.BindingMode.OneWay)
+                Binding = new Avalonia.Data.Binding($"[{i + 1}]") { Mode = Avalonia.Data.BindingMode.OneWay }
             });
         }
 
@@ -119,18 +120,18 @@ public class ArchiveViewModel : ViewModelBase
         foreach (ArchiveData archive in archives)
         {
             // All series share the same time axis array.
-            ScatterPlot scatter = Plot.Plot.AddScatter(xs, archive.Values);
+            ScatterPlot scatter = Plot.Plot.Add.Scatter(xs, archive.Values);
             ArchiveCharts.Add(new ArchiveChart(scatter, archive, Plot));
         }
 
         Plot.Plot
-            .XAxis.Label(@$"Время [{Settings.TimeFormatString}]");
-        Plot.Plot.XAxis.TickLabelFormat(TimeConverter.SecondsToString);
-        Plot.Plot.Title(string.Empty, true);
+            .XLabel(@$"Время [{Settings.TimeFormatString}]");
+        Plot.Plot.Axes.Bottom.TickGenerator = new NumericAutomatic { LabelFormatter = TimeConverter.SecondsToString };
+        Plot.Plot.Title(string.Empty);
         // A one-space placeholder label; the tracker stays hidden until the first click.
-        _tracker = Plot.Plot.AddTooltip(" ", 0, 0);
+        _tracker = Plot.Plot.Add.Tooltip(0, 0, " ", 0, 0);
         _tracker.IsVisible = false;
-        Plot.PointerReleased += (_, _) => OnMouseClick();
+        Plot.PointerReleased += (_, e) => OnMouseClick(e);
     }
 
     public ArchiveViewModel()
@@ -140,11 +141,11 @@ public class ArchiveViewModel : ViewModelBase
     /// <summary>
     /// Labels the visible series whose point nearest the click's X is closest to the pointer.
     /// </summary>
-    private void OnMouseClick()
+    private void OnMouseClick(Avalonia.Input.PointerEventArgs e)
     {
         _tracker.IsVisible = true;
 
-        (double x1, double y1) = Plot.GetMouseCoordinates();
+        (double x1, double y1) = Plot.GetMouseCoordinates(e);
 
         Point mousePosition = new Point(x1, y1);
         int nearestPointIndex = -1;
@@ -159,7 +160,7 @@ public class ArchiveViewModel : ViewModelBase
                 continue;
             }
 
-            (double x2, double y2, _) = scatter.GetPointNearestX(x1);
+            (double x2, double y2, _) = scatter.GetNearestX(new(x1, y1), Plot.Plot.LastRender, float.PositiveInfinity);
             Point currentPoint = new Point(x2, y2);
 
             // Distance is measured in data units, so axes with different scales weigh differently.
@@ -187,19 +188,19 @@ public class ArchiveViewModel : ViewModelBase
         ArchiveChart currentData = ArchiveCharts[nearestPointIndex];
 
         // The tooltip is anchored at the pointer, not at the matched point.
-        _tracker.X = x1;
-        _tracker.Y = y1;
-        _tracker.Label = currentData.SensorName + "\r\n"
-                         + $"{nearestPoint!.Value.Y} {currentData.Unit}" + "\r\nt: " + TimeConverter.SecondsToString(nearestPoint.Value.X);
+        _tracker.TipLocation = new(x1, y1);
+        _tracker.LabelLocation = new(x1, y1);
+        _tracker.LabelText = currentData.SensorName + "\n"
+                         + $"{nearestPoint!.Value.Y} {currentData.Unit}" + "\nt: " + TimeConverter.SecondsToString(nearestPoint.Value.X);
 
-        Plot.Render(false);
+        Plot.Refresh();
     }
 
     public void ResetZoom()
     {
         // Fits the axes to all plotted data.
-        Plot.Plot.AxisAuto();
-        Plot.Render(false);
+        Plot.Plot.Axes.AutoScale();
+        Plot.Refresh();
     }
 
 

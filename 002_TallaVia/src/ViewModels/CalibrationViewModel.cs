@@ -12,7 +12,7 @@ using TallaVia.Models;
 using TallaVia.Helpers;
 using ScottPlot.Avalonia;
 using System.Collections.ObjectModel;
-using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using System.Reactive.Linq;
 using DynamicData;
 using IReadOnlyList = System.Collections.Generic.IReadOnlyList<double>;
@@ -37,16 +37,16 @@ namespace TallaVia.ViewModels
         public double SecondStepNewValue { get => _calibrator.SecondStepNewValue; set => _calibrator.SecondStepNewValue = value; }
         public double FirstStepNewValue { get => _calibrator.FirstStepNewValue; set => _calibrator.FirstStepNewValue = value; }
         
-        public bool HasFirstStep => SelectedSensor is not null && SelectedSensor.CalibrationSteps.HasFlag(CalibrationSteps.FirstStep);
-        public bool HasSecondStep => SelectedSensor is not null && SelectedSensor.CalibrationSteps.HasFlag(CalibrationSteps.SecondStep);
-        public bool ShowShepNumberSelector => SelectedSensor?.CalibrationSteps == (CalibrationSteps.FirstStep | CalibrationSteps.SecondStep);
+        public bool HasFirstStep => SelectedSensor is not null && SelectedSensor.CalibrationSteps.HasFlag(CalibrationSteps.First);
+        public bool HasSecondStep => SelectedSensor is not null && SelectedSensor.CalibrationSteps.HasFlag(CalibrationSteps.Second);
+        public bool ShowShepNumberSelector => SelectedSensor?.CalibrationSteps == (CalibrationSteps.First | CalibrationSteps.Second);
         /// <summary>
         /// True when two steps are chosen on a sensor offering both steps, or when the sensor
         /// offers the second step alone or all three steps.
         /// </summary>
         public bool ShowSecondStep => NumberOfSteps == 2 &&
-                                                SelectedSensor?.CalibrationSteps == (CalibrationSteps.FirstStep | CalibrationSteps.SecondStep)
-                                     || SelectedSensor?.CalibrationSteps is CalibrationSteps.SecondStep or (CalibrationSteps.FirstStep | CalibrationSteps.SecondStep | CalibrationSteps.ThirdStep);
+                                                SelectedSensor?.CalibrationSteps == (CalibrationSteps.First | CalibrationSteps.Second)
+                                     || SelectedSensor?.CalibrationSteps is CalibrationSteps.Second or CalibrationSteps.OnlyBoth;
 
         public bool IsCalibrating => _selectedSensor is not null;
 

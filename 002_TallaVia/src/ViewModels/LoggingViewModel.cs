@@ -2,7 +2,7 @@ using HardwareLib;
 using HardwareLib.Dto;
 using HardwareLib.Enums;
 using ReactiveUI;
-using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using System.Reactive.Linq;
 using System;
 using System.Collections.Generic;
@@ -70,7 +70,7 @@ namespace TallaVia.ViewModels
             // The path covers SelectedLab and its archive status, so it fires when either the lab
             // or its status changes.
             var labArchiveStatusIsChanged = this.WhenAnyValue(x => x.SelectedLab.ArchiveSettings.ArchiveStatus)
-                                                .Select(status => status ==  ArchiveStatus.None);
+                                                .Select(status => status ==  ArchiveStatus.Done);
             var labIsSelected = this.WhenAnyValue(x => x.SelectedLab)
                                                 .Select(lab => lab is not null);
 

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Reactive;
-using System.Reactive.Concurrency;
+using Unit = ReactiveUI.Primitives.RxVoid;
+using ReactiveUI.Primitives.Concurrency;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using DynamicData;
@@ -91,7 +91,7 @@ public class SensorsConnectionViewModel : ViewModelBase, IPage
         {
             // The handler touches collections bound to the UI, so the work is moved to the main
             // thread.
-            RxApp.MainThreadScheduler.Schedule(() =>
+            RxSchedulers.MainThreadScheduler.Schedule(() =>
             {
                 // The user is told only when the disconnection came with an exception.
                 if (exception is not null)

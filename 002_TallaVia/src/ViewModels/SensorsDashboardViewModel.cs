@@ -162,7 +162,7 @@ public class SensorsDashboardViewModel : ViewModelBase
         // index i + 1.
         var timeColumn = new DataGridTextColumn()
         {
-            Header = $"Время ({Settings.TimeFormatString})", Binding = new Binding("[0]", BindingMode.Default)
+            Header = $"Время ({Settings.TimeFormatString})", Binding = new Binding("[0]")
             {
                 Mode = BindingMode.OneWay, Converter = new TimeConverter() 
             }
@@ -173,12 +173,12 @@ public class SensorsDashboardViewModel : ViewModelBase
             Table.Columns.Add(new DataGridTextColumn()
             {
                 Header = $"{SensorPlots[i].Sensor.Name} ({SensorPlots[i].Sensor.Unit})",
-                Binding = new Binding($"[{i + 1}]", BindingMode.Default){Mode = BindingMode.OneWay}
+                Binding = new Binding($"[{i + 1}]"){Mode = BindingMode.OneWay}
             });
         }
         
         Table.AutoGenerateColumns = false;
-        Table.Items = _dataSource;
+        Table.ItemsSource = _dataSource;
 
         _updateTimer.Tick += (_, _) => UpdateDataGrid();
         _updateTimer.Start();
@@ -264,7 +264,8 @@ public class SensorsDashboardViewModel : ViewModelBase
 
     public void ProcessEvent(bool scrolledUp)
     {
-        var config = Plot!.Configuration;
+        // ScottPlot 4's defaults: a zoom fraction of 0.15, and nothing locks the horizontal axis.
+        var config = new { ScrollWheelZoomFraction = 0.15, LockHorizontalAxis = false, LockVerticalAxis = Plot!.IsVerticalAxisLocked() };
         // With ScrollWheelZoomFraction 0.15, zooming in scales by 1.15 and zooming out by 0.85. A
         // locked axis keeps a factor of 1.
         double fraction = 1 + (config.ScrollWheelZoomFraction);
@@ -277,9 +278,9 @@ public class SensorsDashboardViewModel : ViewModelBase
         if (config.LockVerticalAxis)
             vFrac = 1;
 
-        // Null targets keep the zoom centred; 0, 0 pick the primary axes.
-        Plot.Plot.AxisZoom(hFrac, vFrac, null, null, 0, 0);
-        Plot.Render(false);
+        // The zoom is centred on the current view of the primary axes.
+        Plot.Plot.Axes.Zoom(hFrac, vFrac);
+        Plot.Refresh();
     }
 
     public async Task GoToMainMenu()

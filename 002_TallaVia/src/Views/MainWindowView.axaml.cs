@@ -1,8 +1,8 @@
 using System;
-using System.Reactive.Linq;
+using ReactiveUI.Primitives.Signals;
 using Avalonia;
 using Avalonia.Markup.Xaml;
-using Avalonia.ReactiveUI;
+using ReactiveUI.Avalonia;
 using ReactiveUI;
 using TallaVia.ViewModels;
 
@@ -15,7 +15,7 @@ namespace TallaVia.Views
             InitializeComponent();
             // The first tick fires immediately and then repeats every 300 ms, so the fixed size
             // and the resize lock are reapplied for the window's whole lifetime.
-            Observable.Timer(TimeSpan.Zero, TimeSpan.FromMilliseconds(300), RxApp.MainThreadScheduler).Subscribe(_ =>
+            Signal.Timer(TimeSpan.Zero, TimeSpan.FromMilliseconds(300), RxSchedulers.MainThreadScheduler).Subscribe(_ =>
             {
                 Height = 720;
                 Width = 1366;

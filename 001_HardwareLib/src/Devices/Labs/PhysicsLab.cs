@@ -166,7 +166,7 @@ internal class PhysicsLab : ALabDevice
 			float factoryMultiplier = ((num3 < _temperaturePointT) ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2);
 			float factoryDelta = ((num3 < _temperaturePointT) ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2);
 			array[i] = ALabDevice.GetConvertedSingle(archive, 20 + num * i, factoryMultiplier, factoryDelta, _temperatureUserMultiplier, _temperatureUserDelta);
-			array2[i] = ALabDevice.GetConvertedSingle(archive, 44 + num * i, 1f, _pressureFactoryDelta, 1f, _pressureUserDelta) * 0.1f;
+			array2[i] = ALabDevice.GetConvertedSingle(archive, 44 + num * i, 1f, _pressureFactoryDelta, 1f, 0f) * 0.1f + _pressureUserDelta;
 			array3[i] = ALabDevice.GetConvertedSingle(archive, 24 + num * i, _teslameterFactoryMultiplier, _teslameterFactoryDelta, _teslameterUserMultiplier, _teslameterUserDelta);
 			array4[i] = ALabDevice.GetConvertedSingle(archive, 12 + num * i, _voltmeterFactoryMultiplier, _voltmeterFactoryDelta, _voltmeterUserMultiplier, _voltmeterUserDelta);
 			array5[i] = ALabDevice.GetConvertedSingle(archive, 16 + num * i, _ammeterFactoryMultiplier, _ammeterFactoryDelta, _ammeterUserMultiplier, _ammeterUserDelta);

@@ -83,6 +83,8 @@ namespace HardwareLib.PlatformDepended.LinuxCom
 
         private readonly Dictionary<string, SerialPort> _connectedDevices = new();
         private byte[] _buffer = new byte[612];
+        // The shared buffer takes one exchange at a time, whatever the port.
+        private readonly SemaphoreSlim _bufferLock = new(1, 1);
 
         public Task ConnectToDevice(DeviceInfo deviceInfo)
         {
@@ -137,6 +139,7 @@ namespace HardwareLib.PlatformDepended.LinuxCom
                 return null;
             }
 
+            await _bufferLock.WaitAsync();
             try
             {
                 var device = this._connectedDevices[deviceInfo.Id];
@@ -189,6 +192,10 @@ namespace HardwareLib.PlatformDepended.LinuxCom
             catch (Exception)
             {
                 return null;
+            }
+            finally
+            {
+                _bufferLock.Release();
             }
         }
     }

@@ -14,42 +14,42 @@ public static class SensorFactory
     public static Sensor GetSensor(SensorType sensorType, ISensorDevice sensorDevice) => sensorType 
         switch
         {
-            SensorType.Temperature => new Sensor(sensorDevice).SetRanges(
+            SensorType.TempSensor => new Sensor(sensorDevice).SetRanges(
                 new PlotRange(-40, 165, "°С", 1),
                 new PlotRange(-40, 329, "°F", 1, c => c * 9 / 5 + 32)
             ),
-            SensorType.Pressure =>  new Sensor(sensorDevice).SetRanges( 
+            SensorType.AbsolutePressureSensor =>  new Sensor(sensorDevice).SetRanges( 
                 new PlotRange(0, 500, "кПа")
                 ),
-            SensorType.MagneticField => new Sensor(sensorDevice).SetRanges(
+            SensorType.TeslameterSensor => new Sensor(sensorDevice).SetRanges(
                 new PlotRange(-100, 100, "мЛт"),
                 new PlotRange(-1, 1, "Тл", 0.001)
             ),
-            SensorType.Voltmeter => new Sensor(sensorDevice).SetRanges(
+            SensorType.VoltmeterSensor => new Sensor(sensorDevice).SetRanges(
                  new PlotRange(-15, 15, "В")
                 ),
-            SensorType.Amperemeter => new Sensor(sensorDevice).SetRanges(
+            SensorType.AmpermetrSensor => new Sensor(sensorDevice).SetRanges(
                 new PlotRange(-1, 1, "A"),
                 new PlotRange(-10, 10, "A")
             ),
-            SensorType.Accelerometer2 => new AccelerometerSensor(sensorDevice),
-            SensorType.Accelerometer4 => new AccelerometerSensor(sensorDevice),
-            SensorType.Accelerometer8 => new AccelerometerSensor(sensorDevice),
-            SensorType.Conductometer => new ConductometerSensor(sensorDevice),
-            SensorType.Humidity => new Sensor(sensorDevice).SetRanges(
+            SensorType.AccelerometerXSensor => new AccelerometerSensor(sensorDevice),
+            SensorType.AccelerometerYSensor => new AccelerometerSensor(sensorDevice),
+            SensorType.AccelerometerZSensor => new AccelerometerSensor(sensorDevice),
+            SensorType.ElectricalConductivitySensor => new ConductometerSensor(sensorDevice),
+            SensorType.HumiditySensor => new Sensor(sensorDevice).SetRanges(
                   new PlotRange(0, 100, unit: "%")
                 ),
-            SensorType.Illuminance => new Sensor(sensorDevice).SetRanges(
+            SensorType.LightSensor => new Sensor(sensorDevice).SetRanges(
                 new PlotRange(0, 180000, unit: "лк")
             ),
-            SensorType.ExtTemperature => new Sensor(sensorDevice).SetRanges(
+            SensorType.TempOutsideSensor => new Sensor(sensorDevice).SetRanges(
                 new PlotRange(-40, 60, "°С", 1),
                 new PlotRange(-40, 140, "°F", 1, c => c * 9 / 5 + 32)
             ),
-            SensorType.PowerSupply => new Sensor(sensorDevice).SetRanges(  
+            SensorType.ColorimeterSensor => new Sensor(sensorDevice).SetRanges(  
                   new PlotRange(0, 2, unit: "D")
                ),
-            SensorType.pHMeter => new Sensor(sensorDevice).SetRanges(
+            SensorType.PhSensor => new Sensor(sensorDevice).SetRanges(
                  new PlotRange(0, 14, unit: "pH")
                 ),
             _ => throw new ArgumentOutOfRangeException(nameof(sensorType), sensorType, null),

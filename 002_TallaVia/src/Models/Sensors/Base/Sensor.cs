@@ -131,6 +131,8 @@ public class Sensor : ReactiveObject, IPage
         return this;
     }
 
+    public Sensor SetRanges(params PlotRange[] ranges) => SetRanges(ranges, 0);
+
     /// <summary>
     /// Every test sensor shares the same RandomSensorDevice instance, so they all show one stream
     /// of values.
