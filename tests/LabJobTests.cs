@@ -4,13 +4,15 @@ using HardwareLib.Dto;
 using HardwareLib.Enums;
 using HardwareLib.Exceptions;
 using HardwareLib.Interfaces;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace Tests;
 
 /// <summary>
 /// The library's jobs (L1-L8) through the ILabManager that HardwareServiceProvider.Configure serves,
-/// with the real serial and BlueZ transports talking to the lab-unit stand-in.
+/// with the real serial and BlueZ transports talking to the lab-unit stand-in. They run on the UI
+/// thread, as in the program, whose dispatcher drives the labs' archive status refresh.
 /// </summary>
 public class LabJobTests : IAsyncLifetime
 {
@@ -20,7 +22,7 @@ public class LabJobTests : IAsyncLifetime
 
     private static ISensorDevice Sensor(ILabDevice lab, SensorType type) => lab.AvailableSensors.Single(s => s.SensorType == type);
 
-    [Fact]
+    [AvaloniaFact]
     public async Task UnitsAreFoundOverUsbAndBluetoothByTheirLabType()
     {
         var usb = await Units.Manager.GetDevicesAsync(ConnectionType.Usb);
@@ -32,7 +34,7 @@ public class LabJobTests : IAsyncLifetime
         Assert.Equal(new[] { "BIO-0001", "CHEM-0001", "PHYS-0001" }, bluetooth.Select(d => d.Name).Order());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ConnectingBuildsTheLabsSensorsAndAnnouncesIt()
     {
         ILabDevice announced = null;
@@ -55,7 +57,7 @@ public class LabJobTests : IAsyncLifetime
         }
     }
 
-    [Theory]
+    [AvaloniaTheory]
     [InlineData("PHYS", SensorType.VoltmeterSensor, 0.9, 5.1)]
     [InlineData("CHEM", SensorType.PhSensor, 4.4, 8.6)]
     [InlineData("BIO", SensorType.LightSensor, 240, 560)]
@@ -70,7 +72,7 @@ public class LabJobTests : IAsyncLifetime
         sensor.Stop();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task CalibrationIsWrittenToTheUnitAndReadBack()
     {
         var lab = await Units.Connect(ConnectionType.Usb, "PHYS");
@@ -89,7 +91,7 @@ public class LabJobTests : IAsyncLifetime
         }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task RangesAreSetOnTheUnit()
     {
         var phys = await Units.Connect(ConnectionType.Usb, "PHYS");
@@ -137,7 +139,7 @@ public class LabJobTests : IAsyncLifetime
         return samples.Select(s => (s.Item1 - (start - DateTime.MinValue), s.Item2)).ToList();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ALoggingSessionRecordsAtItsIntervalUntilDone()
     {
         var lab = await Units.Connect(ConnectionType.Usb, "PHYS");
@@ -145,7 +147,7 @@ public class LabJobTests : IAsyncLifetime
         Assert.Equal(3, (await lab.ReadArchiveData())!.First().Values.Length);
     }
 
-    [Theory]
+    [AvaloniaTheory]
     [InlineData("BIO")]
     [InlineData("CHEM")]
     public async Task TheArchiveReadsBackOverUsbAndBluetoothAsTheLiveValuesWere(string labName)
@@ -177,7 +179,7 @@ public class LabJobTests : IAsyncLifetime
         }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task DisconnectingByTheUserAndUnpluggingAUsbUnitAreAnnounced()
     {
         var events = new List<(ILabDevice Lab, Exception Error)>();
