@@ -64,8 +64,12 @@ public class ProgramTests : IAsyncLifetime
         page.IsBluetoothTab = type == ConnectionType.Bluetooth;
         var device = await Units.Find(type, lab);
         var before = page.AvailableSensors.Count;
-        page.ConnectToDevice(device);
-        Assert.True(await TestApp.Until(() => page.AvailableSensors.Count > before));
+        // The page drops a choice while it is still busy with the one before (and its refresh).
+        Assert.True(await TestApp.Until(() =>
+        {
+            if (page.AvailableSensors.Count == before) page.ConnectToDevice(device);
+            return page.AvailableSensors.Count > before;
+        }, 20));
         return page.ConnectedSensors[device.Id];
     }
 
