@@ -126,7 +126,16 @@ namespace HardwareLib.PlatformDepended.LinuxCom
 
             if (dispose)
             {
-                device.Dispose();
+                // Not while an exchange reads or writes the port: closing it under them can hang.
+                _bufferLock.Wait();
+                try
+                {
+                    device.Dispose();
+                }
+                finally
+                {
+                    _bufferLock.Release();
+                }
             }
 
             return Task.CompletedTask;
