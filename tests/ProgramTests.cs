@@ -317,6 +317,21 @@ public class ProgramTests : IAsyncLifetime
         Assert.Equal(50, calibrator.GetValueAfterCalibration(sensor));
         calibrator.ApplyCalibration(sensor).Wait();
         Assert.Equal((10f, -100f), device.Calibration);
+
+        // A pH sensor offers only both steps: the page fits and writes the line through both points.
+        var phDevice = new SetSensorDevice { SensorType = SensorType.PhSensor, RawValue = 3 };
+        var ph = SensorFactory.GetSensor(SensorType.PhSensor, phDevice);
+        var page = new CalibrationViewModel(new() { ph });
+        page.SelectSensorCommand.Execute(ph).Subscribe();
+        page.SetupFirstStepCommand.Execute().Subscribe();
+        page.FirstStepNewValue = 4;
+        phDevice.RawValue = 5;
+        page.SetupSecondStepCommand.Execute().Subscribe();
+        page.SecondStepNewValue = 7;
+        phDevice.RawValue = 4;
+        Assert.Equal(5.5, page.CalibratedValue);
+        page.ApplyCalibration();
+        Assert.Equal((1.5f, -0.5f), phDevice.Calibration);
     }
 
     [AvaloniaFact]

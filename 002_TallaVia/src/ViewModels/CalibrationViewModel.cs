@@ -87,8 +87,8 @@ namespace TallaVia.ViewModels
                 {
                     _selectedSensor.ValueChanged += UpdateValue;
                 }
-                // Each newly selected sensor starts from a single step.
-                NumberOfSteps = 1;
+                // Each newly selected sensor starts from a single step, or from both when it offers only both.
+                NumberOfSteps = _selectedSensor?.CalibrationSteps == CalibrationSteps.OnlyBoth ? 2 : 1;
                 this.RaisePropertyChanged(nameof(IsCalibrating));
                 this.RaisePropertyChanged(nameof(HasSecondStep));
                 this.RaisePropertyChanged(nameof(HasFirstStep));
@@ -143,7 +143,7 @@ namespace TallaVia.ViewModels
 
         void Reset()
         {
-            NumberOfSteps = 1;
+            NumberOfSteps = SelectedSensor?.CalibrationSteps == CalibrationSteps.OnlyBoth ? 2 : 1;
             CurrentSensorValue = 0;
             _calibrator.Reset();
         }
