@@ -4,6 +4,7 @@ using HardwareLib.Dto;
 using HardwareLib.Enums;
 using HardwareLib.Exceptions;
 using HardwareLib.Interfaces;
+using HardwareLib.PlatformDepended.LinuxBluetooth;
 using Avalonia.Headless.XUnit;
 using Xunit;
 
@@ -158,8 +159,14 @@ public class LabJobTests : IAsyncLifetime
         Assert.Null(await usb.ReadArchiveData(new CancellationToken(true)));
         await Units.DisconnectAll();
 
-        var overBluetooth = await (await Units.Connect(ConnectionType.Bluetooth, labName)).ReadArchiveData();
+        var ble = await Units.Connect(ConnectionType.Bluetooth, labName);
+        var overBluetooth = await ble.ReadArchiveData();
         Assert.Equal(overUsb!.Select(a => a.Values), overBluetooth!.Select(a => a.Values));
+        // A Bluetooth exchange with no timeout ends when its token is cancelled.
+        var exchange = (await LinuxBluetoothAdapter.GetInstance()).SendWithResponse(ble.DeviceInfo, HardwareLib.Commands.ArchiveControl_Info(), 0, new CancellationToken(true));
+        Assert.Same(exchange, await Task.WhenAny(exchange, Task.Delay(3000)));
+        Assert.Null(await exchange);
+        await Task.Delay(300);
 
         foreach (var series in overUsb)
         {
@@ -185,6 +192,9 @@ public class LabJobTests : IAsyncLifetime
         var events = new List<(ILabDevice Lab, Exception Error)>();
         Action<ILabDevice, Exception> onDisconnected = (lab, error) => events.Add((lab, error));
         Units.Manager.OnDeviceDisconnected += onDisconnected;
+        var found = 0;
+        Action onFound = () => found++;
+        Units.Manager.OnDeviceFound += onFound;
         var ready = Path.GetTempFileName();
         File.Delete(ready);
         using var unit = Process.Start("/usr/bin/python3",
@@ -195,6 +205,9 @@ public class LabJobTests : IAsyncLifetime
             await Units.Manager.DisconnectLab(lab.DeviceInfo);
             Assert.Equal((lab, (Exception)null), Assert.Single(events));
             Assert.Empty(Units.Manager.ConnectedLabs);
+            // BlueZ forgot the unit on disconnect; the next scan finds it again and says so.
+            await Units.Manager.GetDevicesAsync(ConnectionType.Bluetooth);
+            Assert.True(await Units.Until(() => found > 0));
 
             Assert.True(await Units.Until(() => File.Exists(ready)));
             var usb = (await Units.Manager.GetDevicesAsync(ConnectionType.Usb)).Single(d => d.Id == "/dev/ttyUSB3");
@@ -208,6 +221,7 @@ public class LabJobTests : IAsyncLifetime
         finally
         {
             Units.Manager.OnDeviceDisconnected -= onDisconnected;
+            Units.Manager.OnDeviceFound -= onFound;
             unit.Kill();
         }
     }

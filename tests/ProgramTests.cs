@@ -1,12 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using HardwareLib.Devices;
 using HardwareLib.Dto;
 using HardwareLib.Enums;
 using HardwareLib.Interfaces;
 using ReactiveUI;
+using System.Reactive.Linq;
 using TallaVia.Helpers;
 using TallaVia.Models;
 using TallaVia.Models.Sensors;
@@ -108,18 +110,25 @@ public class ProgramTests : IAsyncLifetime
         Assert.Contains(page.BluetoothDevices, d => d.Name == "CHEM-0001");
         Assert.Contains(page.UsbDevices, d => d.Name == "CHEM");
 
-        var sensors = await ConnectOnSensorsPage(ConnectionType.Usb, "CHEM");
+        var sensors = await ConnectOnSensorsPage(ConnectionType.Bluetooth, "CHEM");
         Assert.Equal(3, sensors.Length);
         Assert.Equal(sensors.Select(s => s.Name), Main.SensorsPages.Select(p => p.Name));
         Assert.True(((System.Windows.Input.ICommand)Main.OpenDashboardCommand).CanExecute(null));
+        // Choosing the connected unit again leaves its connection as it is.
+        var unit = Units.Manager.ConnectedLabs.Single();
+        await page.ConnectToDevice(unit.DeviceInfo);
+        Assert.Same(unit, Units.Manager.ConnectedLabs.Single());
+        Assert.Equal(sensors, page.AvailableSensors);
 
         page.ToggleIncludeSensor(sensors[0]);
         Assert.False(sensors[0].IsOn);
         Assert.Equal(2, Main.SensorsPages.Count);
         page.ToggleIncludeSensor(sensors[0]);
 
-        page.DisconnectDeviceCommand.Execute(Units.Manager.ConnectedLabs.Single().DeviceInfo).Subscribe();
-        Assert.True(await TestApp.Until(() => page.AvailableSensors.Count == 0 && Units.Manager.ConnectedLabs.Count == 0));
+        // The command ends when the unit is disconnected.
+        await page.DisconnectDeviceCommand.Execute(unit.DeviceInfo);
+        Assert.Empty(Units.Manager.ConnectedLabs);
+        Assert.Empty(page.AvailableSensors);
         Assert.Empty(Main.SensorsPages);
 
         // A port with no unit behind it is refused with a message.
@@ -157,10 +166,33 @@ public class ProgramTests : IAsyncLifetime
             Assert.True(await TestApp.Until(() => AccelerometerMode.M8G.Equals(axis.SensorDevice.GetMode())));
             settings.SelectedPollingTime = SensorPlotSettingsViewModel.PollingTimeList[2];
             Assert.Equal(1000, axis.PlotInterval);
+            // The pages are built anew when the sensors change; the chosen interval stays.
+            SensorsPage.ToggleIncludeSensor(sensors[0]);
+            SensorsPage.ToggleIncludeSensor(sensors[0]);
+            Assert.Equal(1000, axis.PlotInterval);
         }
         finally
         {
             settings.SelectedRange = settings.Ranges[0];
+        }
+
+        // Conductometers of two connections share the range chosen on one of them.
+        var conductometers = new List<Sensor>();
+        foreach (var type in new[] { ConnectionType.Usb, ConnectionType.Bluetooth })
+        {
+            conductometers.Add((await ConnectOnSensorsPage(type, "CHEM")).Single(s => s.SensorType == SensorType.ElectricalConductivitySensor));
+        }
+        var told = new List<string>();
+        conductometers[1].PropertyChanged += (_, e) => told.Add(e.PropertyName);
+        try
+        {
+            conductometers[0].SelectedRange = conductometers[0].Ranges[3];
+            Assert.Equal(conductometers[0].SelectedRange, conductometers[1].SelectedRange);
+            Assert.Contains(nameof(Sensor.SelectedRange), told);
+        }
+        finally
+        {
+            conductometers[0].SelectedRange = conductometers[0].Ranges[1];
         }
     }
 
@@ -176,6 +208,8 @@ public class ProgramTests : IAsyncLifetime
         {
             Main.OpenDashboardCommand.Execute().Subscribe();
             var dashboard = Main.SensorsDashboard;
+            var pausedOnUiThread = false;
+            dashboard.PropertyChanged += (_, e) => pausedOnUiThread |= e.PropertyName == nameof(dashboard.IsPaused) && Dispatcher.UIThread.CheckAccess();
             Assert.Equal(1, Main.SelectedTab);
             Assert.Equal(sensors.Length, dashboard.SensorPlots.Length);
             Assert.False(dashboard.MeasureGraphicsToggle);
@@ -191,6 +225,7 @@ public class ProgramTests : IAsyncLifetime
             Assert.True(dashboard.Plot.Plot.Axes.GetLimits().HorizontalSpan < xSpan);
 
             Assert.True(await TestApp.Until(() => dashboard.IsPaused, 5));
+            Assert.True(pausedOnUiThread);
             Assert.True(dashboard.SensorPlots.All(p => p.IsPaused));
 
             var leaving = dashboard.GoToMainMenu();
@@ -281,6 +316,11 @@ public class ProgramTests : IAsyncLifetime
         await Task.Delay(800);
         Assert.Equal(0f, await UnitVoltmeterDelta());
         calibration.BackToSelectionCommand.Execute().Subscribe();
+        // Back at the choice, the sensor's lab is no longer read.
+        await Task.Delay(500);
+        var last = voltmeter.RawValue;
+        await Task.Delay(1000);
+        Assert.Equal(last, voltmeter.RawValue);
         Main.SelectedPage = SensorsPage;
     }
 
@@ -340,7 +380,10 @@ public class ProgramTests : IAsyncLifetime
         var thermometer = SensorFactory.GetSensor(SensorType.TempSensor, new SetSensorDevice { SensorType = SensorType.TempSensor, RawValue = 100 });
         Assert.Equal(new[] { "-40...+165 °С", "-40...+329 °F" }, thermometer.Ranges.Select(r => r.ToString()));
         Assert.Equal(100, thermometer.LastValue);
+        var told = new List<string>();
+        thermometer.PropertyChanged += (_, e) => told.Add(e.PropertyName);
         thermometer.SelectedRange = thermometer.Ranges[1];
+        Assert.Contains(nameof(Sensor.Unit), told);
         Assert.Equal(212, thermometer.LastValue);
         Assert.Equal("°F", thermometer.Unit);
 
@@ -354,6 +397,28 @@ public class ProgramTests : IAsyncLifetime
         Assert.True(conductometer.Disabled);
         Assert.Equal(0, conductometer.LastValue);
         Assert.Equal("отключен", conductometer.SelectedRange.ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task APlotKeepsZeroReadingsAndFollowsTheClock()
+    {
+        var plot = new SensorPlot(SensorFactory.GetSensor(SensorType.VoltmeterSensor, new SetSensorDevice { SensorType = SensorType.VoltmeterSensor }));
+        plot.Start();
+        try
+        {
+            Assert.True(await TestApp.Until(() => plot.GetData().values.Length > 2));
+            Assert.False(plot.LastValueIsNaN);
+            // A tick that comes a second late moves the view by all the time that passed.
+            var left = plot.Plot.Plot.Axes.GetLimits().Left;
+            var since = DateTime.Now;
+            Thread.Sleep(1500);
+            await TestApp.Until(() => DateTime.Now - since > TimeSpan.FromSeconds(1.7));
+            Assert.Equal((DateTime.Now - since).TotalSeconds, plot.Plot.Plot.Axes.GetLimits().Left - left, 0.25);
+        }
+        finally
+        {
+            plot.Stop();
+        }
     }
 
     [AvaloniaFact]

@@ -219,14 +219,26 @@ public class ProtocolTests
         var live = Live(lab);
         Assert.Equal(25.5, live[SensorType.TempSensor], 2);
         Assert.Equal(7.0, live[SensorType.PhSensor], 2);
-        Assert.Equal(46, live[SensorType.HumiditySensor], 2);
+        // Humidity and outside temperature keep their tenths.
+        Assert.Equal(46.7, live[SensorType.HumiditySensor], 2);
         Assert.Equal(405, live[SensorType.LightSensor], 2);
-        Assert.Equal(22.5, live[SensorType.TempOutsideSensor], 2);
+        Assert.Equal(22.7, live[SensorType.TempOutsideSensor], 2);
         var archived = await Archived(lab);
         foreach (var (type, value) in live)
         {
             Assert.Equal(value, archived[type], 2);
         }
+    }
+
+    [Theory]
+    [InlineData(LabType.Phys)]
+    [InlineData(LabType.Chem)]
+    public async Task AnArchiveWithNoRecordsReadsAsEmptySeries(LabType labType)
+    {
+        using var lab = await Lab(new FakeUnit(), labType);
+        // The count a lab keeps when its unit gave no archive info: nothing was logged.
+        lab.ArchiveSettings!.RecordsCount = 0;
+        Assert.All((await lab.ReadArchiveData())!, series => Assert.Empty(series.Values));
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public class LabManager : ILabManager {
 
     internal LabManager(IConnectionAdapter? bluetoothAdapter, IConnectionAdapter usbAdapter) {
         if (bluetoothAdapter != null) {
-            bluetoothAdapter.OnDeviceFound += OnDeviceFound;
+            bluetoothAdapter.OnDeviceFound += () => OnDeviceFound?.Invoke();
             _bluetoothAdapter = bluetoothAdapter;
         }
 
@@ -70,11 +70,14 @@ public class LabManager : ILabManager {
         
             _connectedLabs[deviceInfo.Id] = lab;
             OnDeviceConnected?.Invoke(lab);
-            // The handler is attached only after OnDeviceConnected has fired.
+            // The handler is attached only after OnDeviceConnected has fired. The lab leaves
+            // ConnectedLabs first, so DisconnectLab does not announce it a second time.
             translator.OnDisconnected += async (exception) 
                 => {
+                _connectedLabs.Remove(lab.DeviceInfo.Id);
                 OnDeviceDisconnected?.Invoke(lab, exception);
                 await DisconnectLab(lab.DeviceInfo); 
+                lab.Dispose();
             };            
             return lab;
         }

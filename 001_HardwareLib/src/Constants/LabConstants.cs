@@ -21,8 +21,8 @@ namespace HardwareLib.Constants
         {
             {LabType.Phys, "Физика"},
             {LabType.Chem, "Химия"},
-            {LabType.Eco, "Биология"},
-            {LabType.Bio, "BIO"}
+            {LabType.Eco, "Экология"},
+            {LabType.Bio, "Биология"}
         });
     }
 }

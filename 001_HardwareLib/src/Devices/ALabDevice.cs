@@ -49,6 +49,7 @@ public abstract class ALabDevice : ReactiveObject, ILabDevice
     protected CommandTranslator _commandTranslator;
     private Timer _updateValueTimer;
     private bool _isStoped = true;
+    private int _isUpdating;
     private IDisposable _updateArchiveStatusTimer;
     private ArchiveSettings? _archiveSettings;
 
@@ -58,11 +59,12 @@ public abstract class ALabDevice : ReactiveObject, ILabDevice
         DeviceInfo = deviceInfo;
 
         // Ticks start 100 ms after construction and repeat every 150 ms on a thread-pool thread.
-        // _isStoped starts true, so nothing is read until Start is called.
+        // _isStoped starts true, so nothing is read until Start is called. A tick that comes while
+        // the previous read still runs is skipped.
         _updateValueTimer = new Timer(_ =>
         {
-            if (!_isStoped)
-                Update();
+            if (!_isStoped && Interlocked.Exchange(ref _isUpdating, 1) == 0)
+                Update().ContinueWith(_ => _isUpdating = 0);
         }, null, 100, 150);
     }
 
@@ -224,18 +226,19 @@ public abstract class ALabDevice : ReactiveObject, ILabDevice
     }
 
     /// <summary>
-    /// The cast truncates toward zero: 12.9 becomes 12 and -3.7 becomes -3.
+    /// The raw value is a signed 16-bit integer and the result keeps its fraction: 1234 with k 0.01
+    /// gives 12.34.
     /// </summary>
-    protected static short GetConvertedShort(byte[] archive, int index, float factoryK = 1, float factoryD = 0, float userK = 1, float userD = 0, int round = 2)
+    protected static float GetConvertedShort(byte[] archive, int index, float factoryK = 1, float factoryD = 0, float userK = 1, float userD = 0, int round = 2)
     {
         float rawValue = BitConverter.ToInt16(archive, index);
-        return (short)((rawValue * factoryK + factoryD) * userK + userD);
+        return (rawValue * factoryK + factoryD) * userK + userD;
     }
 
-    protected static ushort GetConvertedUShort(byte[] archive, int index, float factoryK = 1, float factoryD = 0, float userK = 1, float userD = 0)
+    protected static float GetConvertedUShort(byte[] archive, int index, float factoryK = 1, float factoryD = 0, float userK = 1, float userD = 0)
     {
         float rawValue = BitConverter.ToUInt16(archive, index);
-        return (ushort)((rawValue * factoryK + factoryD) * userK + userD);
+        return (rawValue * factoryK + factoryD) * userK + userD;
     }
 
     public void Dispose()

@@ -17,9 +17,9 @@ public class DoubleToStringConverter : IValueConverter
     
     public static string Convert(double val)
     {
-        // IsNormal also rejects zero, so 0, NaN, infinities and subnormals all show the no-data
-        // text. Invariant culture always prints a dot.
-        return double.IsNormal(val) ? val.ToString(CultureInfo.InvariantCulture) : "Нет данных";
+        // NaN and infinities show the no-data text; 0 is a reading. Invariant culture always
+        // prints a dot.
+        return double.IsFinite(val) ? val.ToString(CultureInfo.InvariantCulture) : "Нет данных";
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -26,7 +26,7 @@ public class MessageBoxProvider
             Width = 1200,
             Height = 800,
             ContentTitle = title,
-            ContentMessage = $"##{title}\r\n### {message}",
+            ContentMessage = $"## {title}\r\n### {message}",
             Icon = icon,
             Topmost = true,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,

@@ -41,6 +41,7 @@ public class PlotFollowingManager
     
     public void Start()
     {
+        _lastUpdate = DateTime.Now;
         FollowingTimer.Start();
     }
     
@@ -66,7 +67,7 @@ public class PlotFollowingManager
 
     private void Update()
     {
-        double deltaSeconds = (DateTime.Now - _lastUpdate).Milliseconds / 1000d;
+        double deltaSeconds = (DateTime.Now - _lastUpdate).TotalSeconds;
         _lastUpdate = DateTime.Now;
 
         // While paused, the tracked window keeps advancing without touching the axis, so Play

@@ -148,14 +148,15 @@ public class MultiSensorPlot : ReactiveObject
 
     public void Pause()
     {
-        IsPaused = true;
         _plotFollowingManager.Pause();
         
         if (_tracker != null)
             _tracker.IsVisible = false;
         
         _plotFollowingManager.UpdateAxisLimits();
+        // Drawn once more before IsPaused stops Update from rendering.
         Update();
+        IsPaused = true;
     }
     
     public void Play()

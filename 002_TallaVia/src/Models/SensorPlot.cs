@@ -205,7 +205,6 @@ public class SensorPlot : ReactiveObject
 
 	public void Pause()
 	{
-		IsPaused = true;
 		_plotFollowingManager.Pause();
 		_tracker.IsVisible = false;
 
@@ -213,7 +212,9 @@ public class SensorPlot : ReactiveObject
 
 		_plotFollowingManager.UpdateAxisLimits();
 
+		// Drawn once more before IsPaused stops Update from rendering.
 		Update();
+		IsPaused = true;
 	}
 
 	public void Play()
@@ -225,9 +226,8 @@ public class SensorPlot : ReactiveObject
 
 	private void AddValue(double value)
 	{
-		// IsNormal is false for NaN, infinities, zero and subnormal values. A reading of exactly 0
-		// is therefore also skipped and flagged.
-		LastValueIsNaN = !double.IsNormal(value);
+		// NaN and infinities are skipped and flagged; a reading of exactly 0 is kept.
+		LastValueIsNaN = !double.IsFinite(value);
 
 		if (LastValueIsNaN)
 			return;

@@ -67,7 +67,7 @@ namespace TallaVia.ViewModels
             }
         }
 
-        ObservableCollection<Sensor> Sensors { get; }
+        public ObservableCollection<Sensor> Sensors { get; }
 
         public Sensor SelectedSensor
         {
@@ -114,7 +114,7 @@ namespace TallaVia.ViewModels
             _calibrator.WhenAnyValue(x => x.SecondStepNewValue).Subscribe(_ => this.RaisePropertyChanged(nameof(SecondStepNewValue)));
 
             SelectSensorCommand = ReactiveCommand.Create<Sensor>(SelectSensor);
-            BackToSelectionCommand = ReactiveCommand.Create(() => { SelectedSensor = null; });
+            BackToSelectionCommand = ReactiveCommand.Create(() => { SelectSensor(null); });
             SetupFirstStepCommand = ReactiveCommand.Create(() => _calibrator.SetupStep(SelectedSensor, 1));
             SetupSecondStepCommand = ReactiveCommand.Create(() => _calibrator.SetupStep(SelectedSensor, 2));
 

@@ -91,9 +91,10 @@ public class SensorPlotSettingsViewModel : ViewModelBase, IPage
     public SensorPlotSettingsViewModel(Sensor sensor)
     {
         _sensor = sensor;
-        // Building this view model always resets the sensor to the first entry (250 ms, four
-        // points per second) and drops any earlier choice.
-        sensor.PlotInterval = PollingTimeList[0].ValueInMilliseconds;
+        // A sensor whose interval is not in the list gets the first entry (250 ms, four points per
+        // second); a choice made on an earlier page for the same sensor is kept.
+        if (PollingTimeList.All(pt => pt.ValueInMilliseconds != sensor.PlotInterval))
+            sensor.PlotInterval = PollingTimeList[0].ValueInMilliseconds;
     }
 
     public static SensorPlotSettingsViewModel SamplePlotSettingsViewModel { get; } = new(new Sensor(new HardwareLib.Mock.RandomSensorDevice()));

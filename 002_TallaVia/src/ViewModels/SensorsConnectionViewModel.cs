@@ -82,7 +82,9 @@ public class SensorsConnectionViewModel : ViewModelBase, IPage
     {
         _addSensors = addSensors;
         _removeSensors = removeSensors;
-        DisconnectDeviceCommand = ReactiveCommand.Create<DeviceInfo>(async di => await DisconnectDevice(di));
+        // The command runs until the device is disconnected, and a failure is shown in a message.
+        DisconnectDeviceCommand = ReactiveCommand.CreateFromTask<DeviceInfo>(di => DisconnectDevice(di));
+        DisconnectDeviceCommand.ThrownExceptions.Subscribe(e => MessageBoxProvider.SimpleMessage(e.Message, "Внимание!", Icon.None));
         
         // If no ILabManager is registered, construction stops here. No disconnect handler is
         // attached, no first refresh runs, and _deviceManager stays null.
@@ -128,9 +130,10 @@ public class SensorsConnectionViewModel : ViewModelBase, IPage
         { _refreshInProcess = false; }
     }
 
-    public async void ConnectToDevice(DeviceInfo deviceInfo)
+    public async Task ConnectToDevice(DeviceInfo deviceInfo)
     {
-        if (_labConnecting) return;
+        // A device whose sensors are already shown is not connected a second time.
+        if (_labConnecting || ConnectedSensors.ContainsKey(deviceInfo.Id)) return;
 
         _labConnecting = true;
         try
@@ -144,8 +147,6 @@ public class SensorsConnectionViewModel : ViewModelBase, IPage
             // disconnects it.
             if (sensors.Length == 0) throw new UnknownDeviceException("Устройство не распознано");
             
-            // Adding an Id that is already present throws an ArgumentException, which lands in the
-            // catch below.
             ConnectedSensors.Add(deviceInfo.Id, sensors);
             AvailableSensors.AddRange(sensors);
             _addSensors(sensors);
@@ -162,8 +163,11 @@ public class SensorsConnectionViewModel : ViewModelBase, IPage
             MessageBoxProvider.SimpleMessage(e.Message, "Внимание!", Icon.None);
             await RefreshDevices();
         }
-
-        _labConnecting = false;
+        finally
+        {
+            // Reset whatever the catch throws, so later connects are not ignored.
+            _labConnecting = false;
+        }
     }
 
     public async Task DisconnectDevice(DeviceInfo deviceInfo, bool dispose = true)

@@ -184,10 +184,11 @@ public class SensorsDashboardViewModel : ViewModelBase
         _updateTimer.Start();
 
         // The experiment pauses after ExperimentTime × Multiplier seconds. For example, 5 with a
-        // multiplier of 60 gives 300 s.
+        // multiplier of 60 gives 300 s. The timer fires on a pool thread, so the pause is posted
+        // to the UI thread, which owns the plots.
         _experimentTimer = Observable
             .Timer(TimeSpan.FromSeconds(Settings.ExperimentTime * Settings.TimeUnit.Multiplier))
-            .Subscribe(_ => IsPaused = true);
+            .Subscribe(_ => Dispatcher.UIThread.Post(() => IsPaused = true));
     }
 
     private void UpdateDataGrid()

@@ -11,6 +11,10 @@ public partial class PasswordWindow : Window
 {
     private readonly TextBox _passwordField;
 
+    // The setting TALLAVIA_CALIBRATION_PASSWORD (an environment variable) holds the password; the
+    // built-in default stands when it is not set.
+    private static readonly string Password = Environment.GetEnvironmentVariable("TALLAVIA_CALIBRATION_PASSWORD") ?? "12345";
+
     public event Action? OnPasswordCorrect;
 
     public PasswordWindow()
@@ -34,7 +38,7 @@ public partial class PasswordWindow : Window
     /// </summary>
     public void CheckPassword(object sender, RoutedEventArgs e)
     {
-        if(_passwordField.Text == "12345")
+        if(_passwordField.Text == Password)
         {
             OnPasswordCorrect?.Invoke();
             Close();

@@ -273,9 +273,9 @@ internal class ChemLab : ALabDevice
 		float userMultiplier = 1f;
 		float userDelta = 0f;
 		// The range is read once, from byte 1 of the first record, and applied to every record.
-		// The archive needs at least 2 bytes, otherwise IndexOutOfRangeException is thrown. K0 or
-		// an unlisted mode keeps identity pairs.
-		ConductometerMode conductometerMode = (ConductometerMode)archive[1];
+		// An archive with no whole record has no range and gives empty series. K0 or an unlisted
+		// mode keeps identity pairs.
+		ConductometerMode conductometerMode = (ConductometerMode)(num > 0 ? archive[1] : 0);
 		switch (conductometerMode)
 		{
 		case ConductometerMode.K1:

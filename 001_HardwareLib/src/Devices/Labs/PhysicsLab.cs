@@ -156,8 +156,8 @@ internal class PhysicsLab : ALabDevice
 		double[] array7 = new double[num2];
 		double[] array8 = new double[num2];
 		// The mode is read once, from byte 34 of the first record, and applied to all records. An
-		// archive shorter than 35 bytes throws IndexOutOfRangeException.
-		float acceleometerMultiplyer = GetAcceleometerMultiplyer((AccelerometerMode)archive[34]);
+		// archive with no whole record has no mode and gives empty series.
+		float acceleometerMultiplyer = GetAcceleometerMultiplyer((AccelerometerMode)(num2 > 0 ? archive[34] : 0));
 		for (int i = 0; i < num2; i++)
 		{
 			// Record offsets: voltmeter 12, ammeter 16, temperature 20, teslameter 24, axes

@@ -28,16 +28,17 @@ namespace HardwareLib.PlatformDepended.LinuxBluetooth
         private LinuxBluetoothAdapter() { }
 
         /// <summary>
-        /// Only the first call creates the instance and runs Init. Later calls return the same
+        /// Only the first call whose Init succeeds keeps the instance. Later calls return the same
         /// object.
         /// </summary>
         public async static Task<IConnectionAdapter> GetInstance()
         {
             if (_instance == null)
             {
-                _instance = new LinuxBluetoothAdapter();
+                var instance = new LinuxBluetoothAdapter();
 
-                await _instance.Init();
+                await instance.Init();
+                _instance = instance;
             }
 
             return _instance;

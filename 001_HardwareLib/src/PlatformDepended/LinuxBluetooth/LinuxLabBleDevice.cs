@@ -152,10 +152,11 @@ namespace HardwareLib.PlatformDepended.LinuxBluetooth
             chunkValue.CopyTo(this._buffer, this._bytesReceived);
             this._bytesReceived += chunkValue.Length;
 
-            // Data is zeroed when its first byte is not the start marker.
+            // Data is zeroed and the count restarts when its first byte is not the start marker.
             if (this._buffer[0] != StartByte)
             {
                 Array.Clear(this._buffer, 0, this._bytesReceived);
+                this._bytesReceived = 0;
                 return;
             }
 
@@ -197,8 +198,8 @@ namespace HardwareLib.PlatformDepended.LinuxBluetooth
 
         /// <summary>
         /// Sends one command and waits for one frame. Returns null while another exchange runs, on
-        /// timeout, or when CheckAnswer rejects the answer. Only a lost connection is rethrown, as
-        /// DisconnectedException.
+        /// timeout or cancellation, or when CheckAnswer rejects the answer. Only a lost connection is
+        /// rethrown, as DisconnectedException.
         /// </summary>
         public async Task<byte[]?> Exchange(byte[] command, int timeout, CancellationToken? cancellationToken = null)
         {
@@ -213,6 +214,8 @@ namespace HardwareLib.PlatformDepended.LinuxBluetooth
             {
                 this._responseCompletionSource = new();
                 this._cancellationToken = cancellationToken;
+                // Cancelling the token ends the wait as the timeout does, so the await throws.
+                using var cancellation = cancellationToken?.Register(() => this._responseCompletionSource?.TrySetCanceled());
 
                 try
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DynamicData;
 using HardwareLib.Interfaces;
 using ReactiveUI;
@@ -32,15 +33,16 @@ public class AccelerometerSensor : Sensor
         this.WhenAnyValue(x => x.SelectedRange).Subscribe((async selected =>
         { 
             var index = Modes.IndexOf(selected);
-            
-            foreach (var plot in _instances)
+            var labs = HardwareLib.HardwareServiceProvider.GetService<ILabManager>()?.ConnectedLabs;
+            // Instances of labs no longer connected leave the list. The others take the range
+            // through the property, so their views are told and their devices get SetMode.
+            _instances.RemoveAll(plot => labs?.Any(lab => lab.AvailableSensors.Contains(plot.SensorDevice)) == false);
+            foreach (var plot in _instances.ToArray())
             {
                 if (plot == this)
                     continue;
 
-                // Other instances get the field written directly, so their subscriptions do not
-                // fire and their devices receive no SetMode.
-                plot._selectedRange = Modes[index];
+                plot.SelectedRange = Modes[index];
             }
             
             await sensorDevice.SetMode((HardwareLib.Enums.AccelerometerMode)index);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DynamicData;
 using HardwareLib.Interfaces;
 using ReactiveUI;
@@ -20,7 +21,7 @@ public class ConductometerSensor : Sensor
     };
 
     /// <summary>
-    /// Every instance stays in this static list and they all share one selected range.
+    /// The instances of connected labs share one selected range; the others leave this list.
     /// </summary>
     private static readonly System.Collections.Generic.List<ConductometerSensor> _instances = new(3);
 
@@ -35,12 +36,14 @@ public class ConductometerSensor : Sensor
         this.WhenAnyValue(x => x.SelectedRange).Subscribe((async (selected) =>
         {
             var index = Modes.IndexOf(selected);
-            foreach (var plot in _instances)
+            var labs = HardwareLib.HardwareServiceProvider.GetService<ILabManager>()?.ConnectedLabs;
+            _instances.RemoveAll(plot => labs?.Any(lab => lab.AvailableSensors.Contains(plot.SensorDevice)) == false);
+            foreach (var plot in _instances.ToArray())
             {
                 if (plot == this)
                     continue;
 
-                plot._selectedRange = Modes[index];
+                plot.SelectedRange = Modes[index];
             }
 
             await sensorDevice.SetMode((HardwareLib.Enums.ConductometerMode)index);

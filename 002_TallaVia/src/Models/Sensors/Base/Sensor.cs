@@ -37,9 +37,10 @@ public class Sensor : ReactiveObject, IPage
         set 
         { 
             this.RaiseAndSetIfChanged(ref _selectedRange, value);
-            // Disabled is derived from SelectedRange, so its bindings must be told separately
-            // whenever the range changes.
+            // Disabled and Unit are derived from SelectedRange, so their bindings must be told
+            // separately whenever the range changes.
             this.RaisePropertyChanged(nameof(Disabled));
+            this.RaisePropertyChanged(nameof(Unit));
         }
     }
 
