@@ -148,7 +148,9 @@ namespace HardwareLib.PlatformDepended.LinuxCom
                 return null;
             }
 
-            await _bufferLock.WaitAsync();
+            // Not resumed on the caller's (UI) thread: DisconnectDevice may block that thread on
+            // this lock, and a turn given to this exchange would then never be taken.
+            await _bufferLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 var device = this._connectedDevices[deviceInfo.Id];
