@@ -165,11 +165,9 @@ internal class BioLab : ALabDevice
                 // Archive values bypass SensorDevice, so user calibration is applied here too.
                 temperature[i] = GetConvertedSingle(archive, 20 + itemByteLength * i, tempK, tempD, _temperatureUserMultiplier, _temperatureUserDelta);
                 ph[i] = GetConvertedSingle(archive, 12 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
-                // As live, the user delta of humidity and outside temperature is added after the
-                // factory line.
-                humidity[i] = GetConvertedShort(archive, 40 + 64 * i, 0.01f, _humidityFactoryDelta) + _humidityUserDelta;
+                humidity[i] = GetConvertedShort(archive, 40 + 64 * i, 0.01f, _humidityFactoryDelta, 1f, _humidityUserDelta);
                 light[i] = GetConvertedSingle(archive, 36 + 64 * i, 1, _lightFactoryDelta, 1f, _lightUserDelta);
-                tempOutside[i] = GetConvertedShort(archive, 8 + 64 * i, 0.01f, _tOutsideFactoryDelta) + _tOutsideUserDelta;
+                tempOutside[i] = GetConvertedShort(archive, 8 + 64 * i, 0.01f, _tOutsideFactoryDelta, 1f, _tOutsideUserDelta);
             }
 
             // Series order matches the Sensors list built in SetupSensors.
