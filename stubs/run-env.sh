@@ -8,7 +8,7 @@
 #   UNIT     LAB[:USB_PATH[:BLE_NAME]] with LAB one of PHYS CHEM BIO ECO (default: PHYS, which is
 #            PHYS:/dev/ttyUSB0:PHYS-0001); unit n (from 0) defaults to /dev/ttyUSB<n>; "none"
 #            leaves a side out. All units live in one lab_unit.py process.
-#   COMMAND  default: dotnet run --project 002_TallaVia/TallaVia.csproj
+#   COMMAND  default: dotnet run --project TallaVia/TallaVia.csproj
 # Examples:  stubs/run-env.sh                      # the program against a PHYS unit
 #            stubs/run-env.sh CHEM                 # ... against a CHEM unit
 #            stubs/run-env.sh PHYS CHEM -- dotnet test
@@ -66,7 +66,7 @@ while [ $# -gt 0 ]; do
 done
 shopt -u nocasematch
 [ ${#units[@]} -gt 0 ] || units=(PHYS)
-[ $# -gt 0 ] || set -- dotnet run --project "$REPO_DIR/002_TallaVia/TallaVia.csproj"
+[ $# -gt 0 ] || set -- dotnet run --project "$REPO_DIR/TallaVia/TallaVia.csproj"
 
 RUN=$(mktemp -d /tmp/lab-stub.XXXXXX)
 pids=()
