@@ -75,7 +75,7 @@ internal class ChemLab : ALabDevice
 	protected override void SetupSensors(FactorySettings rawFactoryValues, UserSettings rawUserValues)
 	{
 		// The Add order below fixes the sensor order: temperature, pH, conductivity.
-		base.Sensors = new List<ISensorDevice>(3);
+		Sensors = new List<ISensorDevice>(3);
 		_temperatureFactoryMultiplier1 = rawFactoryValues.k1_Channel2;
 		_temperatureFactoryDelta1 = rawFactoryValues.delta1_Channel2;
 		_temperatureFactoryMultiplier2 = rawFactoryValues.k2_Channel2;
@@ -83,12 +83,12 @@ internal class ChemLab : ALabDevice
 		_temperaturePointT = rawFactoryValues.pointT_Channel2;
 		_temperatureUserMultiplier = rawUserValues.k_TempSensor;
 		_temperatureUserDelta = rawUserValues.delta_TempSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.TempSensor, _temperatureUserMultiplier, _temperatureUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.TempSensor, _temperatureUserMultiplier, _temperatureUserDelta));
 		_pHFactoryMultiplier = rawFactoryValues.k_Channel0;
 		_pHFactoryDelta = rawFactoryValues.delta_Channel0;
 		_pHUserMultiplier = rawUserValues.k_pHSensor;
 		_pHUserDelta = rawUserValues.delta_pHSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.PhSensor, _pHUserMultiplier, _pHUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.PhSensor, _pHUserMultiplier, _pHUserDelta));
 		_conductivityFactoryMultiplier1 = rawFactoryValues.k1_Channel3;
 		_conductivityFactoryDelta1 = rawFactoryValues.delta1_Channel3;
 		_conductivityFactoryMultiplier2 = rawFactoryValues.k2_Channel3;
@@ -104,7 +104,7 @@ internal class ChemLab : ALabDevice
 		// The conductivity sensor starts at multiplier 1 and delta 0. SetConductivityMode later
 		// copies in the user pair for the active range.
 		_conductivitySensor = new SensorDevice(this, SensorType.ElectricalConductivitySensor, 1f, 0f);
-		base.Sensors.Add(_conductivitySensor);
+		Sensors.Add(_conductivitySensor);
 	}
 
 	/// <summary>
@@ -155,7 +155,7 @@ internal class ChemLab : ALabDevice
 	{
 		return new UserCalibrationData
 		{
-			step_TempSensor = ((_temperatureUserMultiplier == 1f) ? ((byte)1) : ((byte)2)),
+			step_TempSensor = (byte)(_temperatureUserMultiplier == 1f ? 1 : 2),
 			k_TempSensor = _temperatureUserMultiplier,
 			delta_TempSensor = _temperatureUserDelta,
 			k_pHSensor_inPH = _pHUserMultiplier,
@@ -225,49 +225,49 @@ internal class ChemLab : ALabDevice
 	{
 		// The raw temperature picks the segment. With point T = 25, a raw value of 20 uses pair 1,
 		// while 25 or more uses pair 2.
-		float num = BitConverter.ToSingle(rawValues, 24);
-		float factoryMultiplier = ((num < _temperaturePointT) ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2);
-		float factoryDelta = ((num < _temperaturePointT) ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2);
+		float rawTemp = BitConverter.ToSingle(rawValues, 24);
+		float factoryMultiplier = rawTemp < _temperaturePointT ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2;
+		float factoryDelta = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
 		// Live values get factory calibration only, with the user pair passed as 1 and 0.
-		base.Values[SensorType.TempSensor] = ALabDevice.GetConvertedSingle(rawValues, 24, factoryMultiplier, factoryDelta, 1f, 0f);
+		Values[SensorType.TempSensor] = GetConvertedSingle(rawValues, 24, factoryMultiplier, factoryDelta, 1f, 0f);
 		// The pH factory multiplier is scaled by 1000 here; ParseArchive uses it without this
 		// factor.
-		base.Values[SensorType.PhSensor] = ALabDevice.GetConvertedSingle(rawValues, 16, 1000f * _pHFactoryMultiplier, _pHFactoryDelta, 1f, 0f);
-		float factoryMultiplier2 = 1f;
-		float factoryDelta2 = 0f;
+		Values[SensorType.PhSensor] = GetConvertedSingle(rawValues, 16, 1000f * _pHFactoryMultiplier, _pHFactoryDelta, 1f, 0f);
+		float conductivityFactoryMultiplier = 1f;
+		float conductivityFactoryDelta = 0f;
 		// The range byte at offset 5 replaces the stored mode on every packet. A value outside the
 		// listed cases keeps the factory pair at 1 and 0.
-		_conductometerMode = (ConductometerMode)((int)rawValues[5]);
+		_conductometerMode = (ConductometerMode)rawValues[5];
 		switch (_conductometerMode)
 		{
 		case ConductometerMode.K1:
-			factoryMultiplier2 = _conductivityFactoryMultiplier1;
-			factoryDelta2 = _conductivityFactoryDelta1;
+			conductivityFactoryMultiplier = _conductivityFactoryMultiplier1;
+			conductivityFactoryDelta = _conductivityFactoryDelta1;
 			break;
 		case ConductometerMode.K10:
-			factoryMultiplier2 = _conductivityFactoryMultiplier2;
-			factoryDelta2 = _conductivityFactoryDelta2;
+			conductivityFactoryMultiplier = _conductivityFactoryMultiplier2;
+			conductivityFactoryDelta = _conductivityFactoryDelta2;
 			break;
 		case ConductometerMode.K100:
-			factoryMultiplier2 = _conductivityFactoryMultiplier3;
-			factoryDelta2 = _conductivityFactoryDelta3;
+			conductivityFactoryMultiplier = _conductivityFactoryMultiplier3;
+			conductivityFactoryDelta = _conductivityFactoryDelta3;
 			break;
 		case ConductometerMode.K0:
-			factoryMultiplier2 = 1f;
-			factoryDelta2 = 0f;
+			conductivityFactoryMultiplier = 1f;
+			conductivityFactoryDelta = 0f;
 			break;
 		}
-		base.Values[SensorType.ElectricalConductivitySensor] = ALabDevice.GetConvertedSingle(rawValues, 28, factoryMultiplier2, factoryDelta2, 1f, 0f);
+		Values[SensorType.ElectricalConductivitySensor] = GetConvertedSingle(rawValues, 28, conductivityFactoryMultiplier, conductivityFactoryDelta, 1f, 0f);
 	}
 
 	protected override IList<ArchiveData> ParseArchive(byte[] archive)
 	{
 		// Records are 64 bytes each and a trailing partial record is ignored. For example, 200
 		// bytes gives 3 records and drops the last 8 bytes.
-		int num = archive.Length / 64;
-		double[] array = new double[num];
-		double[] array2 = new double[num];
-		double[] array3 = new double[num];
+		int itemsCount = archive.Length / 64;
+		double[] temperature = new double[itemsCount];
+		double[] ph = new double[itemsCount];
+		double[] conductivity = new double[itemsCount];
 		float factoryMultiplier = 1f;
 		float factoryDelta = 0f;
 		float userMultiplier = 1f;
@@ -275,7 +275,7 @@ internal class ChemLab : ALabDevice
 		// The range is read once, from byte 1 of the first record, and applied to every record.
 		// An archive with no whole record has no range and gives empty series. K0 or an unlisted
 		// mode keeps identity pairs.
-		ConductometerMode conductometerMode = (ConductometerMode)(num > 0 ? archive[1] : 0);
+		ConductometerMode conductometerMode = (ConductometerMode)(itemsCount > 0 ? archive[1] : 0);
 		switch (conductometerMode)
 		{
 		case ConductometerMode.K1:
@@ -297,22 +297,22 @@ internal class ChemLab : ALabDevice
 			userDelta = _conductivityUserDelta3;
 			break;
 		}
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < itemsCount; i++)
 		{
 			// Archive offsets differ from live packets: temperature at 20, pH at 12, conductivity
 			// at 24 within each record. Archive values get both factory and user pairs.
-			float num2 = BitConverter.ToSingle(archive, 20 + 64 * i);
-			float factoryMultiplier2 = ((num2 < _temperaturePointT) ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2);
-			float factoryDelta2 = ((num2 < _temperaturePointT) ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2);
-			array[i] = ALabDevice.GetConvertedSingle(archive, 20 + 64 * i, factoryMultiplier2, factoryDelta2, _temperatureUserMultiplier, _temperatureUserDelta);
-			array2[i] = ALabDevice.GetConvertedSingle(archive, 12 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
-			array3[i] = ALabDevice.GetConvertedSingle(archive, 24 + 64 * i, factoryMultiplier, factoryDelta, userMultiplier, userDelta);
+			float rawTemp = BitConverter.ToSingle(archive, 20 + 64 * i);
+			float temperatureFactoryMultiplier = rawTemp < _temperaturePointT ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2;
+			float temperatureFactoryDelta = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
+			temperature[i] = GetConvertedSingle(archive, 20 + 64 * i, temperatureFactoryMultiplier, temperatureFactoryDelta, _temperatureUserMultiplier, _temperatureUserDelta);
+			ph[i] = GetConvertedSingle(archive, 12 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
+			conductivity[i] = GetConvertedSingle(archive, 24 + 64 * i, factoryMultiplier, factoryDelta, userMultiplier, userDelta);
 		}
 		return new List<ArchiveData>
 		{
-			new ArchiveData(SensorType.TempSensor, array),
-			new ArchiveData(SensorType.PhSensor, array2),
-			new ArchiveData(SensorType.ElectricalConductivitySensor, array3)
+			new ArchiveData(SensorType.TempSensor, temperature),
+			new ArchiveData(SensorType.PhSensor, ph),
+			new ArchiveData(SensorType.ElectricalConductivitySensor, conductivity)
 		};
 	}
 }

@@ -19,7 +19,7 @@ internal class EcoLab : ALabDevice
 
 	protected override void SetupSensors(FactorySettings rawFactoryValues, UserSettings rawUserValues)
 	{
-		base.Sensors = new List<ISensorDevice>();
+		Sensors = new List<ISensorDevice>();
 	}
 
 	protected override void SetCalibrationData(SensorType sensorType, float multiplier = 1f, float delta = 0f)

@@ -64,7 +64,7 @@ internal class PhysicsLab : ALabDevice
 	{
 		// Sensor order is temperature, pressure, teslameter, voltmeter, ammeter, then X, Y, Z;
 		// ParseArchive returns series in the same order.
-		base.Sensors = new List<ISensorDevice>(8);
+		Sensors = new List<ISensorDevice>(8);
 		_temperatureFactoryMultiplier1 = rawFactoryValues.k1_Channel2;
 		_temperatureFactoryDelta1 = rawFactoryValues.delta1_Channel2;
 		_temperatureFactoryMultiplier2 = rawFactoryValues.k2_Channel2;
@@ -72,32 +72,32 @@ internal class PhysicsLab : ALabDevice
 		_temperaturePointT = rawFactoryValues.pointT_Channel2;
 		_temperatureUserMultiplier = rawUserValues.k_TempSensor;
 		_temperatureUserDelta = rawUserValues.delta_TempSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.TempSensor, _temperatureUserMultiplier, _temperatureUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.TempSensor, _temperatureUserMultiplier, _temperatureUserDelta));
 		_pressureFactoryDelta = rawFactoryValues.delta_AbsolutePressureSensor;
 		_pressureUserDelta = rawUserValues.delta_AbsolutePressureSensor;
 		// Pressure calibration is an offset only, and its multiplier is always 1, both live and in
 		// the archive.
-		base.Sensors.Add(new SensorDevice(this, SensorType.AbsolutePressureSensor, 1f, _pressureUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.AbsolutePressureSensor, 1f, _pressureUserDelta));
 		_teslameterFactoryMultiplier = rawFactoryValues.k1_Channel3;
 		_teslameterFactoryDelta = rawFactoryValues.delta1_Channel3;
 		_teslameterUserMultiplier = rawUserValues.k_TeslametrSensor;
 		_teslameterUserDelta = rawUserValues.delta_TeslametrSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.TeslameterSensor, _teslameterUserMultiplier, _teslameterUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.TeslameterSensor, _teslameterUserMultiplier, _teslameterUserDelta));
 		_voltmeterFactoryMultiplier = rawFactoryValues.k_Channel0;
 		_voltmeterFactoryDelta = rawFactoryValues.delta_Channel0;
 		_voltmeterUserMultiplier = rawUserValues.k_VoltmeterSensor;
 		_voltmeterUserDelta = rawUserValues.delta_VoltmeterSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.VoltmeterSensor, _voltmeterUserMultiplier, _voltmeterUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.VoltmeterSensor, _voltmeterUserMultiplier, _voltmeterUserDelta));
 		_ammeterFactoryDelta = rawFactoryValues.delta_Channel1;
 		_ammeterFactoryMultiplier = rawFactoryValues.k_Channel1;
 		_ammeterUserDelta = rawUserValues.delta_AmpermetrSensor;
 		_ammeterUserMultiplier = rawUserValues.k_AmpermetrSensor;
-		base.Sensors.Add(new SensorDevice(this, SensorType.AmpermetrSensor, _ammeterUserMultiplier, _ammeterUserDelta));
+		Sensors.Add(new SensorDevice(this, SensorType.AmpermetrSensor, _ammeterUserMultiplier, _ammeterUserDelta));
 		// The accelerometer axes have no calibration pairs and are scaled only by the mode
 		// multiplier.
-		base.Sensors.Add(new SensorDevice(this, SensorType.AccelerometerXSensor, 1f, 0f));
-		base.Sensors.Add(new SensorDevice(this, SensorType.AccelerometerYSensor, 1f, 0f));
-		base.Sensors.Add(new SensorDevice(this, SensorType.AccelerometerZSensor, 1f, 0f));
+		Sensors.Add(new SensorDevice(this, SensorType.AccelerometerXSensor, 1f, 0f));
+		Sensors.Add(new SensorDevice(this, SensorType.AccelerometerYSensor, 1f, 0f));
+		Sensors.Add(new SensorDevice(this, SensorType.AccelerometerZSensor, 1f, 0f));
 	}
 
 	protected override UserCalibrationData GetUserSettings()
@@ -106,13 +106,13 @@ internal class PhysicsLab : ALabDevice
 		{
 			k_TempSensor = _temperatureUserMultiplier,
 			delta_TempSensor = _temperatureUserDelta,
-			step_TeslametrSensor = ((_teslameterUserMultiplier == 1f) ? ((byte)1) : ((byte)2)),
+			step_TeslametrSensor = (byte)(_teslameterUserMultiplier == 1f ? 1 : 2),
 			k_TeslametrSensor = _teslameterUserMultiplier,
 			delta_TeslametrSensor = _teslameterUserDelta,
-			step_VoltmeterSensor = ((_voltmeterUserMultiplier == 1f) ? ((byte)1) : ((byte)2)),
+			step_VoltmeterSensor = (byte)(_voltmeterUserMultiplier == 1f ? 1 : 2),
 			k_VoltmeterSensor = _voltmeterUserMultiplier,
 			delta_VoltmeterSensor = _voltmeterUserDelta,
-			step_AmpermetrSensor = ((_ammeterUserMultiplier == 1f) ? ((byte)1) : ((byte)2)),
+			step_AmpermetrSensor = (byte)(_ammeterUserMultiplier == 1f ? 1 : 2),
 			k_AmpermetrSensor = _ammeterUserMultiplier,
 			delta_AmpermetrSensor = _ammeterUserDelta,
 			delta_AbsolutePressureSensor = _pressureUserDelta
@@ -121,69 +121,69 @@ internal class PhysicsLab : ALabDevice
 
 	protected override void UpdateValues(byte[] rawValues)
 	{
-		float num = BitConverter.ToSingle(rawValues, 24);
+		float rawTemp = BitConverter.ToSingle(rawValues, 24);
 		// Below point T, pair 1 is used; at or above it, pair 2.
-		float factoryMultiplier = ((num < _temperaturePointT) ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2);
-		float factoryDelta = ((num < _temperaturePointT) ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2);
-		base.Values[SensorType.TempSensor] = ALabDevice.GetConvertedSingle(rawValues, 24, factoryMultiplier, factoryDelta, 1f, 0f);
+		float factoryMultiplier = rawTemp < _temperaturePointT ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2;
+		float factoryDelta = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
+		Values[SensorType.TempSensor] = GetConvertedSingle(rawValues, 24, factoryMultiplier, factoryDelta, 1f, 0f);
 		// Pressure at offset 48 gets the factory delta and is then multiplied by 0.1. For example,
 		// raw 1013 with delta 0 gives 101.3.
-		base.Values[SensorType.AbsolutePressureSensor] = ALabDevice.GetConvertedSingle(rawValues, 48, 1f, _pressureFactoryDelta, 1f, 0f) * 0.1f;
-		base.Values[SensorType.TeslameterSensor] = ALabDevice.GetConvertedSingle(rawValues, 28, _teslameterFactoryMultiplier, _teslameterFactoryDelta, 1f, 0f);
-		base.Values[SensorType.VoltmeterSensor] = ALabDevice.GetConvertedSingle(rawValues, 16, _voltmeterFactoryMultiplier, _voltmeterFactoryDelta, 1f, 0f);
-		base.Values[SensorType.AmpermetrSensor] = ALabDevice.GetConvertedSingle(rawValues, 20, _ammeterFactoryMultiplier, _ammeterFactoryDelta, 1f, 0f);
+		Values[SensorType.AbsolutePressureSensor] = GetConvertedSingle(rawValues, 48, 1f, _pressureFactoryDelta, 1f, 0f) * 0.1f;
+		Values[SensorType.TeslameterSensor] = GetConvertedSingle(rawValues, 28, _teslameterFactoryMultiplier, _teslameterFactoryDelta, 1f, 0f);
+		Values[SensorType.VoltmeterSensor] = GetConvertedSingle(rawValues, 16, _voltmeterFactoryMultiplier, _voltmeterFactoryDelta, 1f, 0f);
+		Values[SensorType.AmpermetrSensor] = GetConvertedSingle(rawValues, 20, _ammeterFactoryMultiplier, _ammeterFactoryDelta, 1f, 0f);
 		// The mode byte at 38 is refreshed from every packet, and GetMode returns it.
 		_accelerometerMode = (AccelerometerMode)rawValues[38];
-		float num2 = GetAcceleometerMultiplyer(_accelerometerMode);
+		float accelerometerMultiplier = GetAccelerometerMultiplier(_accelerometerMode);
 		// Each axis is a signed 16-bit value times the mode multiplier. For example, 15625 at M2G
 		// gives 15625 × 6.4e-5 = 1.0.
-		base.Values[SensorType.AccelerometerXSensor] = BitConverter.ToInt16(rawValues, 32) * num2;
-		base.Values[SensorType.AccelerometerYSensor] = BitConverter.ToInt16(rawValues, 34) * num2;
-		base.Values[SensorType.AccelerometerZSensor] = BitConverter.ToInt16(rawValues, 36) * num2;
+		Values[SensorType.AccelerometerXSensor] = BitConverter.ToInt16(rawValues, 32) * accelerometerMultiplier;
+		Values[SensorType.AccelerometerYSensor] = BitConverter.ToInt16(rawValues, 34) * accelerometerMultiplier;
+		Values[SensorType.AccelerometerZSensor] = BitConverter.ToInt16(rawValues, 36) * accelerometerMultiplier;
 	}
 
 	protected override IList<ArchiveData> ParseArchive(byte[] archive)
 	{
-		int num = 64;
+		const int itemByteLength = 64;
 		// Records are 64 bytes each and a trailing partial record is ignored.
-		int num2 = archive.Length / num;
-		double[] array = new double[num2];
-		double[] array2 = new double[num2];
-		double[] array3 = new double[num2];
-		double[] array4 = new double[num2];
-		double[] array5 = new double[num2];
-		double[] array6 = new double[num2];
-		double[] array7 = new double[num2];
-		double[] array8 = new double[num2];
+		int itemsCount = archive.Length / itemByteLength;
+		double[] temperature = new double[itemsCount];
+		double[] pressure = new double[itemsCount];
+		double[] teslameter = new double[itemsCount];
+		double[] voltmeter = new double[itemsCount];
+		double[] ammeter = new double[itemsCount];
+		double[] accelerationX = new double[itemsCount];
+		double[] accelerationY = new double[itemsCount];
+		double[] accelerationZ = new double[itemsCount];
 		// The mode is read once, from byte 34 of the first record, and applied to all records. An
 		// archive with no whole record has no mode and gives empty series.
-		float acceleometerMultiplyer = GetAcceleometerMultiplyer((AccelerometerMode)(num2 > 0 ? archive[34] : 0));
-		for (int i = 0; i < num2; i++)
+		float accelerometerMultiplier = GetAccelerometerMultiplier((AccelerometerMode)(itemsCount > 0 ? archive[34] : 0));
+		for (int i = 0; i < itemsCount; i++)
 		{
 			// Record offsets: voltmeter 12, ammeter 16, temperature 20, teslameter 24, axes
 			// 28/30/32, pressure 44.
-			float num3 = BitConverter.ToSingle(archive, 20 + num * i);
-			float factoryMultiplier = ((num3 < _temperaturePointT) ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2);
-			float factoryDelta = ((num3 < _temperaturePointT) ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2);
-			array[i] = ALabDevice.GetConvertedSingle(archive, 20 + num * i, factoryMultiplier, factoryDelta, _temperatureUserMultiplier, _temperatureUserDelta);
-			array2[i] = ALabDevice.GetConvertedSingle(archive, 44 + num * i, 1f, _pressureFactoryDelta, 1f, 0f) * 0.1f + _pressureUserDelta;
-			array3[i] = ALabDevice.GetConvertedSingle(archive, 24 + num * i, _teslameterFactoryMultiplier, _teslameterFactoryDelta, _teslameterUserMultiplier, _teslameterUserDelta);
-			array4[i] = ALabDevice.GetConvertedSingle(archive, 12 + num * i, _voltmeterFactoryMultiplier, _voltmeterFactoryDelta, _voltmeterUserMultiplier, _voltmeterUserDelta);
-			array5[i] = ALabDevice.GetConvertedSingle(archive, 16 + num * i, _ammeterFactoryMultiplier, _ammeterFactoryDelta, _ammeterUserMultiplier, _ammeterUserDelta);
-			array6[i] = ALabDevice.GetConvertedShort(archive, 28 + num * i, 1f, 0f, 1f, 0f, 2) * acceleometerMultiplyer;
-			array7[i] = ALabDevice.GetConvertedShort(archive, 30 + num * i, 1f, 0f, 1f, 0f, 2) * acceleometerMultiplyer;
-			array8[i] = ALabDevice.GetConvertedShort(archive, 32 + num * i, 1f, 0f, 1f, 0f, 2) * acceleometerMultiplyer;
+			float rawTemp = BitConverter.ToSingle(archive, 20 + itemByteLength * i);
+			float factoryMultiplier = rawTemp < _temperaturePointT ? _temperatureFactoryMultiplier1 : _temperatureFactoryMultiplier2;
+			float factoryDelta = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
+			temperature[i] = GetConvertedSingle(archive, 20 + itemByteLength * i, factoryMultiplier, factoryDelta, _temperatureUserMultiplier, _temperatureUserDelta);
+			pressure[i] = GetConvertedSingle(archive, 44 + itemByteLength * i, 1f, _pressureFactoryDelta, 1f, 0f) * 0.1f + _pressureUserDelta;
+			teslameter[i] = GetConvertedSingle(archive, 24 + itemByteLength * i, _teslameterFactoryMultiplier, _teslameterFactoryDelta, _teslameterUserMultiplier, _teslameterUserDelta);
+			voltmeter[i] = GetConvertedSingle(archive, 12 + itemByteLength * i, _voltmeterFactoryMultiplier, _voltmeterFactoryDelta, _voltmeterUserMultiplier, _voltmeterUserDelta);
+			ammeter[i] = GetConvertedSingle(archive, 16 + itemByteLength * i, _ammeterFactoryMultiplier, _ammeterFactoryDelta, _ammeterUserMultiplier, _ammeterUserDelta);
+			accelerationX[i] = GetConvertedShort(archive, 28 + itemByteLength * i, 1f, 0f, 1f, 0f, 2) * accelerometerMultiplier;
+			accelerationY[i] = GetConvertedShort(archive, 30 + itemByteLength * i, 1f, 0f, 1f, 0f, 2) * accelerometerMultiplier;
+			accelerationZ[i] = GetConvertedShort(archive, 32 + itemByteLength * i, 1f, 0f, 1f, 0f, 2) * accelerometerMultiplier;
 		}
 		return new List<ArchiveData>
 		{
-			new ArchiveData(SensorType.TempSensor, array),
-			new ArchiveData(SensorType.AbsolutePressureSensor, array2),
-			new ArchiveData(SensorType.TeslameterSensor, array3),
-			new ArchiveData(SensorType.VoltmeterSensor, array4),
-			new ArchiveData(SensorType.AmpermetrSensor, array5),
-			new ArchiveData(SensorType.AccelerometerXSensor, array6),
-			new ArchiveData(SensorType.AccelerometerYSensor, array7),
-			new ArchiveData(SensorType.AccelerometerZSensor, array8)
+			new ArchiveData(SensorType.TempSensor, temperature),
+			new ArchiveData(SensorType.AbsolutePressureSensor, pressure),
+			new ArchiveData(SensorType.TeslameterSensor, teslameter),
+			new ArchiveData(SensorType.VoltmeterSensor, voltmeter),
+			new ArchiveData(SensorType.AmpermetrSensor, ammeter),
+			new ArchiveData(SensorType.AccelerometerXSensor, accelerationX),
+			new ArchiveData(SensorType.AccelerometerYSensor, accelerationY),
+			new ArchiveData(SensorType.AccelerometerZSensor, accelerationZ)
 		};
 	}
 
@@ -191,49 +191,40 @@ internal class PhysicsLab : ALabDevice
 	/// Each range doubles the previous multiplier: 6.4e-5, 1.28e-4, 2.56e-4, 5.12e-4. Unknown modes
 	/// use the M2G value.
 	/// </summary>
-	private float GetAcceleometerMultiplyer(AccelerometerMode accelerometerMode)
+	private float GetAccelerometerMultiplier(AccelerometerMode accelerometerMode)
 	{
-		float result;
 		switch (accelerometerMode)
 		{
 		case AccelerometerMode.M2G:
-			result = 6.400001E-05f;
-			break;
+			return 6.400001E-05f;
 		case AccelerometerMode.M4G:
-			result = 0.00012800001f;
-			break;
+			return 0.00012800001f;
 		case AccelerometerMode.M8G:
-			result = 0.00025600003f;
-			break;
+			return 0.00025600003f;
 		case AccelerometerMode.M16G:
-			result = 0.00051200006f;
-			break;
+			return 0.00051200006f;
 		default:
-			result = 6.400001E-05f;
-			break;
+			return 6.400001E-05f;
 		}
-		return result;
 	}
 
 	public override async Task SetMode(SensorType sensorType, object mode)
 	{
 		// True for any of the three axes, and the mode applies to all of them. The stored mode is
 		// not changed here; the next live packet refreshes it.
-		if (!(sensorType != SensorType.AccelerometerXSensor) || !(sensorType != SensorType.AccelerometerYSensor) || !(sensorType != SensorType.AccelerometerZSensor))
+		if (sensorType == SensorType.AccelerometerXSensor || sensorType == SensorType.AccelerometerYSensor || sensorType == SensorType.AccelerometerZSensor)
 		{
-			object obj = mode;
-			if (obj is AccelerometerMode)
+			if (mode is AccelerometerMode accelerometerMode)
 			{
-				AccelerometerMode mode2 = (AccelerometerMode)obj;
 				// The conductometer part is fixed at K0.
-				await SendMode(mode2, ConductometerMode.K0);
+				await SendMode(accelerometerMode, ConductometerMode.K0);
 			}
 		}
 	}
 
 	public override object GetMode(SensorType sensorType)
 	{
-		if (!(sensorType != SensorType.AccelerometerXSensor) || !(sensorType != SensorType.AccelerometerYSensor) || !(sensorType != SensorType.AccelerometerZSensor))
+		if (sensorType == SensorType.AccelerometerXSensor || sensorType == SensorType.AccelerometerYSensor || sensorType == SensorType.AccelerometerZSensor)
 		{
 			return _accelerometerMode;
 		}
