@@ -78,7 +78,7 @@ public class CommandTranslator {
             var response = await SendRequest(request, 500);
             // A byte 3 of 255 counts as a refusal. The first refused or missing reply stops the
             // loop, so later parts are not sent.
-            if (response is null || response.Length >= 4 && (int?)response[3] == 255) {
+            if (response is null || response.Length >= 4 && response[3] == 255) {
                 return false;
             }
         }
@@ -89,13 +89,13 @@ public class CommandTranslator {
     public async Task SetSensorModes(byte accelerometerMode, byte conductometerMode) {
         var request = Commands.DataExchange_WriteScales(accelerometerMode, conductometerMode);
         var response = await SendRequest(request, 2000);
-        if (response is null || response.Length >= 4 && (int?)response[3] == 255) {
+        if (response is null || response.Length >= 4 && response[3] == 255) {
             return;
         }
     }
     public async Task<FactorySettings?> GetFactorySettings() {
         //76 - настроек 19 * 4
-        const int configSize = 76;
+        const int configSize = BleCommands.FactoryConfigSize;
         var factorySettings = new byte[configSize];
         const int maxDataSize = 10;
         var receivedBytes = 0;
@@ -207,14 +207,14 @@ public class CommandTranslator {
     /// IsDisconnected is set before the event and never reset, so the event fires once and later
     /// calls skip the adapter. Any other exception yields null.
     /// </summary>
-    private async Task<byte[]?> SendRequest(byte[] request, int timout = 0, CancellationToken? cancellationToken = null) {
+    private async Task<byte[]?> SendRequest(byte[] request, int timeout = 0, CancellationToken? cancellationToken = null) {
         if (IsDisconnected) {
             return null;
         }
         await _exchangeLock.WaitAsync();
         try {
             for (var attempt = RequestAttempts; attempt > 0; attempt--) {
-                var response = await _connectionAdapter.SendWithResponse(_device, request, timout, cancellationToken);
+                var response = await _connectionAdapter.SendWithResponse(_device, request, timeout, cancellationToken);
                 if (response != null) {
                     return response;
                 }

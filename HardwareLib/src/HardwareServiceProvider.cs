@@ -10,7 +10,7 @@ namespace HardwareLib
     /// </summary>
     public static class HardwareServiceProvider
     {
-        private static Dictionary<Type, Func<object>> _fabrics = new Dictionary<Type, Func<object>>();
+        private static Dictionary<Type, Func<object>> _factories = new Dictionary<Type, Func<object>>();
         private static Dictionary<Type, object> _instances = new Dictionary<Type, object>();
 
         /// <summary>
@@ -47,10 +47,10 @@ namespace HardwareLib
         /// Add your type of service manager
         /// </summary>
         /// <typeparam name="T">service inteface</typeparam>
-        /// <param name="fabricFunc">service constructor</param>
-        public static void AddService<T>(Func<object> fabricFunc)
+        /// <param name="factoryFunc">service constructor</param>
+        public static void AddService<T>(Func<object> factoryFunc)
         {
-            _fabrics.Add(typeof(T), fabricFunc);
+            _factories.Add(typeof(T), factoryFunc);
         }
 
         /// <summary>
@@ -77,9 +77,9 @@ namespace HardwareLib
                 // result is cached. Any failure, including a bad cast, returns default, so callers
                 // must handle null.
                 if (_instances.ContainsKey(t)) return (T)_instances[t];
-                if (_fabrics.ContainsKey(t))
+                if (_factories.ContainsKey(t))
                 {
-                    _instances[t] = _fabrics[t].Invoke();
+                    _instances[t] = _factories[t].Invoke();
                     return (T)_instances[t];
                 }
             }

@@ -180,38 +180,36 @@ public static class ResponseParser {
 
     public static uint Answer_proto_msgType_bootloader_get_FW_Cfg(byte[] buffer) {
         // The value is a 32-bit unsigned integer at offset 4.
-        var lap_id = BitConverter.ToUInt32(buffer,4);
-        return lap_id;
+        return BitConverter.ToUInt32(buffer,4);
     }
 
     /// <summary>
-    /// l is a record index. Records are 64 bytes starting at buffer offset 6, so each field sits 2
-    /// bytes later than in ParseRawValues. For example, with l = 2 the module flags are at byte 134
-    /// and Pressure at byte 178. The buffer must reach 6 + (l + 1) × 64 bytes.
+    /// Reads one record. Records are 64 bytes starting at buffer offset 6, so each field sits 2
+    /// bytes later than in ParseRawValues. For example, with recordIndex = 2 the module flags are at
+    /// byte 134 and Pressure at byte 178. The buffer must reach 6 + (recordIndex + 1) × 64 bytes.
     /// </summary>
-    public static RawValues ParseArchiveData(byte[] buffer, int l) {
-        var rv = new RawValues {
-            PressureOk  = ByteToBits(buffer[6 + l * 64])[3],
-            HumidityOk  = ByteToBits(buffer[6 + l * 64])[2],
-            LightOk     = ByteToBits(buffer[6 + l * 64])[1],
-            AccelerometerOk  = ByteToBits(buffer[6 + l * 64])[0],
+    public static RawValues ParseArchiveData(byte[] buffer, int recordIndex) {
+        return new RawValues {
+            PressureOk  = ByteToBits(buffer[6 + recordIndex * 64])[3],
+            HumidityOk  = ByteToBits(buffer[6 + recordIndex * 64])[2],
+            LightOk     = ByteToBits(buffer[6 + recordIndex * 64])[1],
+            AccelerometerOk  = ByteToBits(buffer[6 + recordIndex * 64])[0],
 
-            ConductometerMode = (ConductometerMode) buffer[7 + l * 64],
-            TempADC = BitConverter.ToInt16(buffer, 14 + l * 64) * 0.01f,
-            Channel0 = BitConverter.ToSingle(buffer, 18 + l * 64),
-            Channel1 = BitConverter.ToSingle(buffer, 22 + l * 64),
-            Channel2 = BitConverter.ToSingle(buffer, 26 + l * 64),
-            Channel3 = BitConverter.ToSingle(buffer, 30 + l * 64),
+            ConductometerMode = (ConductometerMode) buffer[7 + recordIndex * 64],
+            TempADC = BitConverter.ToInt16(buffer, 14 + recordIndex * 64) * 0.01f,
+            Channel0 = BitConverter.ToSingle(buffer, 18 + recordIndex * 64),
+            Channel1 = BitConverter.ToSingle(buffer, 22 + recordIndex * 64),
+            Channel2 = BitConverter.ToSingle(buffer, 26 + recordIndex * 64),
+            Channel3 = BitConverter.ToSingle(buffer, 30 + recordIndex * 64),
 
-            AccelerometerX = BitConverter.ToInt16(buffer, 34 + l * 64),
-            AccelerometerY = BitConverter.ToInt16(buffer, 36 + l * 64),
-            AccelerometerZ = BitConverter.ToInt16(buffer, 38 + l * 64),
-            AccelerometerMode = (AccelerometerMode) buffer[40 + l * 64],
+            AccelerometerX = BitConverter.ToInt16(buffer, 34 + recordIndex * 64),
+            AccelerometerY = BitConverter.ToInt16(buffer, 36 + recordIndex * 64),
+            AccelerometerZ = BitConverter.ToInt16(buffer, 38 + recordIndex * 64),
+            AccelerometerMode = (AccelerometerMode) buffer[40 + recordIndex * 64],
 
-            Light = BitConverter.ToSingle(buffer, 42 + l * 64),
-            Humidity = BitConverter.ToUInt16(buffer, 46 + l * 64) * 0.01f,
-            Pressure = BitConverter.ToSingle(buffer, 50 + l * 64),
+            Light = BitConverter.ToSingle(buffer, 42 + recordIndex * 64),
+            Humidity = BitConverter.ToUInt16(buffer, 46 + recordIndex * 64) * 0.01f,
+            Pressure = BitConverter.ToSingle(buffer, 50 + recordIndex * 64),
         };
-        return rv;
     }
 }

@@ -1,14 +1,12 @@
-using System.ComponentModel;
 using HardwareLib.Constants;
 using HardwareLib.Devices;
 using HardwareLib.Dto;
 using HardwareLib.Enums;
 using ReactiveUI;
-using Splat;
 
 namespace HardwareLib.Interfaces;
 
-public interface ILabDevice : IReactiveObject, INotifyPropertyChanged, INotifyPropertyChanging, IEnableLogger, IDisposable
+public interface ILabDevice : IReactiveObject, IDisposable
 {
 	ArchiveSettings ArchiveSettings { get; }
 
@@ -26,16 +24,11 @@ public interface ILabDevice : IReactiveObject, INotifyPropertyChanged, INotifyPr
 	/// </summary>
 	static LabType GetLabType(DeviceInfo deviceInfo)
 	{
-		foreach (KeyValuePair<LabType, string> item in HardwareLib.Constants.LabConstants.LabTypeLiterals)
+		foreach (var (labType, literal) in LabConstants.LabTypeLiterals)
 		{
-			LabType key;
-			string value;
-			item.Deconstruct(out key, out value);
-			LabType result = key;
-			string value2 = value;
-			if (deviceInfo.Name.StartsWith(value2))
+			if (deviceInfo.Name.StartsWith(literal))
 			{
-				return result;
+				return labType;
 			}
 		}
 		return LabType.None;

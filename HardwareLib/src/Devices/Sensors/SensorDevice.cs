@@ -31,8 +31,7 @@ internal class SensorDevice : ReactiveObject, ISensorDevice
         {
             // Only user calibration is applied here, because the lab already applied factory
             // calibration. Raw 10 with k 2 and d -1 gives 19.
-            var val = (double)(RawValue * UserMultiplier + UserDelta);
-            return Math.Round(val, SensorConstants.SensorsAccuracy[SensorType]);
+            return Math.Round(RawValue * UserMultiplier + UserDelta, SensorConstants.SensorsAccuracy[SensorType]);
         }
     }
 
