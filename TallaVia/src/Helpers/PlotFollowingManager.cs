@@ -20,7 +20,7 @@ public class PlotFollowingManager
     private DateTime _lastUpdate;
     private readonly AvaPlot _plot;
     
-    public PlotFollowingManager(AvaPlot plot, int updatesPerSecond1)
+    public PlotFollowingManager(AvaPlot plot, int updatesPerSecond)
     {
         _plot = plot;
         var limits = plot.Plot.Axes.GetLimits();
@@ -31,7 +31,7 @@ public class PlotFollowingManager
         // infinite, and FromSeconds throws.
         FollowingTimer = new DispatcherTimer()
         {
-            Interval = TimeSpan.FromSeconds(1d / updatesPerSecond1)
+            Interval = TimeSpan.FromSeconds(1d / updatesPerSecond)
         };
         FollowingTimer.Tick += (_, _) =>
         {

@@ -58,18 +58,18 @@ public class MultiSensorPlot : ReactiveObject
 
     public IEnumerable<SensorPlot> SensorPlots { get; }
     
-    public MultiSensorPlot(ICollection<SensorPlot> sensorPlotPlots)
+    public MultiSensorPlot(ICollection<SensorPlot> sensorPlots)
     {
         _startTime = DateTime.Now;
         
-        SensorPlots = sensorPlotPlots;
+        SensorPlots = sensorPlots;
 
         
         Plot = new ScottPlot.Avalonia.AvaPlot();
         
         Plot.UserInputProcessor.UserActionResponses.RemoveAll(r => r is SingleClickContextMenu);
         
-        foreach (var sensorPlot in sensorPlotPlots)
+        foreach (var sensorPlot in sensorPlots)
         {
             // A scatter over the sensor's own data source and styles is added, so this plot and the
             // sensor's own plot draw the same chart and see the same data.
@@ -102,8 +102,8 @@ public class MultiSensorPlot : ReactiveObject
         Plot.Plot.Axes.SetLimitsX(-Settings.ExperimentTime / 2 ,Settings.ExperimentTime / 2);
         // Min and Max throw on an empty collection, so at least one sensor plot is required. For
         // example, ranges −2..2 and 0..500 give Y limits −2..500.
-        MinLimit = sensorPlotPlots.Min(s => s.Sensor.SelectedRange.Min);
-        MaxLimit = sensorPlotPlots.Max(s => s.Sensor.SelectedRange.Max);
+        MinLimit = sensorPlots.Min(s => s.Sensor.SelectedRange.Min);
+        MaxLimit = sensorPlots.Max(s => s.Sensor.SelectedRange.Max);
         ResetZoom();
 
         _plotFollowingManager = new PlotFollowingManager(Plot, FramesPerSecond);

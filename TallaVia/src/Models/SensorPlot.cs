@@ -257,12 +257,12 @@ public class SensorPlot : ReactiveObject
 
 	public (double[] time, double[] values) GetData()
 	{
-		return new ValueTuple<double[], double[]>(_time.ToArray(), _values.ToArray());
+		return (_time.ToArray(), _values.ToArray());
 	}
 
 	public (double time, double value) GetData(int index)
 	{
-		return new ValueTuple<double, double>(_time[index], _values[index]);
+		return (_time[index], _values[index]);
 	}
 
 	/// <summary>

@@ -36,13 +36,13 @@ public class AccelerometerSensor : Sensor
             var labs = HardwareLib.HardwareServiceProvider.GetService<ILabManager>()?.ConnectedLabs;
             // Instances of labs no longer connected leave the list. The others take the range
             // through the property, so their views are told and their devices get SetMode.
-            _instances.RemoveAll(plot => labs?.Any(lab => lab.AvailableSensors.Contains(plot.SensorDevice)) == false);
-            foreach (var plot in _instances.ToArray())
+            _instances.RemoveAll(instance => labs?.Any(lab => lab.AvailableSensors.Contains(instance.SensorDevice)) == false);
+            foreach (var instance in _instances.ToArray())
             {
-                if (plot == this)
+                if (instance == this)
                     continue;
 
-                plot.SelectedRange = Modes[index];
+                instance.SelectedRange = Modes[index];
             }
             
             await sensorDevice.SetMode((HardwareLib.Enums.AccelerometerMode)index);

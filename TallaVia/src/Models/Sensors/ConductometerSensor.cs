@@ -37,13 +37,13 @@ public class ConductometerSensor : Sensor
         {
             var index = Modes.IndexOf(selected);
             var labs = HardwareLib.HardwareServiceProvider.GetService<ILabManager>()?.ConnectedLabs;
-            _instances.RemoveAll(plot => labs?.Any(lab => lab.AvailableSensors.Contains(plot.SensorDevice)) == false);
-            foreach (var plot in _instances.ToArray())
+            _instances.RemoveAll(instance => labs?.Any(lab => lab.AvailableSensors.Contains(instance.SensorDevice)) == false);
+            foreach (var instance in _instances.ToArray())
             {
-                if (plot == this)
+                if (instance == this)
                     continue;
 
-                plot.SelectedRange = Modes[index];
+                instance.SelectedRange = Modes[index];
             }
 
             await sensorDevice.SetMode((HardwareLib.Enums.ConductometerMode)index);
