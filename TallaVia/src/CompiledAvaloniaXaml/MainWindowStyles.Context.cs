@@ -84,7 +84,7 @@ namespace CompiledAvaloniaXaml
         /// <summary>
         /// Hyperlink's template: a button that shows the link's Text.
         /// </summary>
-        private class ControlTemplateClosure
+        private class HyperlinkTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {

@@ -19,7 +19,7 @@ namespace CompiledAvaloniaXaml
         /// Builds the pill text button: a rounded border that takes its background and height from
         /// the styled control, around a content host that takes its content and alignment from it.
         /// </summary>
-        private class XamlClosure_4
+        private class PillButtonTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -64,7 +64,7 @@ namespace CompiledAvaloniaXaml
         /// against the base URI, and an asset that cannot be found fails here when the template is
         /// built.
         /// </summary>
-        private class XamlClosure_5
+        private class CrossIconTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -86,7 +86,7 @@ namespace CompiledAvaloniaXaml
         /// <summary>
         /// Same pill layout as the earlier text button, with a fixed white, 20-point foreground.
         /// </summary>
-        private class XamlClosure_6
+        private class SecondPillButtonTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -119,7 +119,7 @@ namespace CompiledAvaloniaXaml
         /// Check icon. It follows the same rules as the cross icon, including height binding and
         /// asset resolution.
         /// </summary>
-        private class XamlClosure_7
+        private class CheckIconTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -141,7 +141,7 @@ namespace CompiledAvaloniaXaml
         /// <summary>
         /// Fixed 30 by 30 circular back button with a left-pointing chevron.
         /// </summary>
-        private class XamlClosure_8
+        private class BackButtonTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -187,7 +187,7 @@ namespace CompiledAvaloniaXaml
         /// Circular back button whose width and height come from the styled control. It is a circle
         /// only when the two are equal; otherwise it is a pill.
         /// </summary>
-        private class XamlClosure_9
+        private class SizedBackButtonTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -227,7 +227,7 @@ namespace CompiledAvaloniaXaml
         /// brush, border thickness and font size from the styled control, and draws its text in
         /// black.
         /// </summary>
-        private class XamlClosure_10
+        private class OutlinedPillButtonTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -264,7 +264,7 @@ namespace CompiledAvaloniaXaml
         /// Icon tile made of a named border around a named 60 by 60 image. No Source is set here,
         /// so the image shows nothing until a Source is assigned to it.
         /// </summary>
-        private class XamlClosure_11
+        private class IconTileTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {
@@ -298,7 +298,7 @@ namespace CompiledAvaloniaXaml
         /// part is registered as "Back_color", which is a different name from the 60 by 60 tile's
         /// "BackColor", so each name only finds the part in its own template.
         /// </summary>
-        private class XamlClosure_12
+        private class SizedIconTileTemplateClosure
         {
             public static object Build(IServiceProvider provider)
             {

@@ -29,7 +29,7 @@ namespace CompiledAvaloniaXaml
             var templateStyle = new Style(x => x.OfType<Hyperlink>());
             templateStyle.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
             {
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(ControlTemplateClosure.Build, provider)
+                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(HyperlinkTemplateClosure.Build, provider)
             }));
             rootStyles.Add(templateStyle);
 
