@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The library's jobs (L1-L8) through the ILabManager that HardwareServiceProvider.Configure serves,
+/// The library's public calls through the ILabManager that HardwareServiceProvider.Configure serves,
 /// with the real serial and BlueZ transports talking to the lab-unit stand-in. They run on the UI
 /// thread, as in the program, whose dispatcher drives the labs' archive status refresh.
 /// </summary>

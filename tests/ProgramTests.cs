@@ -38,7 +38,7 @@ public class SetSensorDevice : ReactiveObject, ISensorDevice
 }
 
 /// <summary>
-/// The program's screens (P1-P10) as App and MainWindowViewModel build them, under
+/// The program's screens as App and MainWindowViewModel build them, under
 /// Avalonia.Headless, with the lab-unit stand-in behind the library.
 /// </summary>
 public class ProgramTests : IAsyncLifetime

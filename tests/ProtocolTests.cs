@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The rules the jobs rest on, against a FakeUnit: frames and CRC, chunked reads, the unplug path,
+/// The rules the library's calls rest on, against a FakeUnit: frames and CRC, chunked reads, the unplug path,
 /// and each lab's live and archive conversions.
 /// </summary>
 public class ProtocolTests
