@@ -103,7 +103,7 @@ public class CommandTranslator {
         while (receivedBytes < configSize) {
             var size = Math.Clamp(configSize - receivedBytes, 0, maxDataSize);
             //32 - начало заводских коэффициентов
-            var request = BleCommands.Get_HW_Config_Part((ushort)(32 + receivedBytes), (byte)(size + 4));
+            var request = BleCommands.Get_HW_Config_Part(32 + receivedBytes, size + 4);
             var response = await SendRequest(request, 350);
             if (response is null) {
                 return null;

@@ -164,14 +164,14 @@ internal class BioLab : ALabDevice
                 float tempD = rawTemp < _temperaturePointT ? _temperatureFactoryDelta1 : _temperatureFactoryDelta2;
                 // Archive values bypass SensorDevice, so user calibration is applied here too.
                 temperature[i] = GetConvertedSingle(archive, 20 + itemByteLength * i, tempK, tempD, _temperatureUserMultiplier, _temperatureUserDelta);
-                ph[i] = GetConvertedSingle(archive, 12 + 64 * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
-                humidity[i] = GetConvertedShort(archive, 40 + 64 * i, 0.01f, _humidityFactoryDelta, 1f, _humidityUserDelta);
-                light[i] = GetConvertedSingle(archive, 36 + 64 * i, 1, _lightFactoryDelta, 1f, _lightUserDelta);
-                tempOutside[i] = GetConvertedShort(archive, 8 + 64 * i, 0.01f, _tOutsideFactoryDelta, 1f, _tOutsideUserDelta);
+                ph[i] = GetConvertedSingle(archive, 12 + itemByteLength * i, _pHFactoryMultiplier, _pHFactoryDelta, _pHUserMultiplier, _pHUserDelta);
+                humidity[i] = GetConvertedShort(archive, 40 + itemByteLength * i, 0.01f, _humidityFactoryDelta, 1f, _humidityUserDelta);
+                light[i] = GetConvertedSingle(archive, 36 + itemByteLength * i, 1, _lightFactoryDelta, 1f, _lightUserDelta);
+                tempOutside[i] = GetConvertedShort(archive, 8 + itemByteLength * i, 0.01f, _tOutsideFactoryDelta, 1f, _tOutsideUserDelta);
             }
 
             // Series order matches the Sensors list built in SetupSensors.
-            IList<ArchiveData> archiveValues = new List<ArchiveData>()
+            return new List<ArchiveData>()
             {
                 new(SensorType.TempSensor, temperature),
                 new(SensorType.PhSensor, ph),
@@ -179,7 +179,5 @@ internal class BioLab : ALabDevice
                 new(SensorType.LightSensor, light),
                 new(SensorType.TempOutsideSensor, tempOutside)
             };
-
-            return archiveValues;
         }
 }
